@@ -20,14 +20,14 @@ namespace TalroLix
         string tab = "";
         Cameras cameras_dialog;
         Connection connection_dialog;
-        Restreaming restreaming_dialog;
+        SettingsTabs.Restreaming restreaming_dialog;
         SettingsTabs.Keyboard keyboard_dialog;
-        Joystick joystick_dialog;
+        SettingsTabs.Joystick joystick_dialog;
         AppInterface interface_dialog;
         Video video_dialog;
-        Tracking tracking_dialog;
-        VoiceAlerts voice_alerts_dialog;
-        JoystickCustom joystick_custom_dialog;
+        SettingsTabs.Tracking tracking_dialog;
+        SettingsTabs.VoiceAlerts voice_alerts_dialog;
+        SettingsTabs.JoystickCustom joystick_custom_dialog;
 
         SolidColorBrush bgFill = new SolidColorBrush(Color.FromRgb(0x10, 0x10, 0x10));
 
@@ -54,14 +54,14 @@ namespace TalroLix
             // items.
             cameras_dialog = new Cameras(this);
             connection_dialog = new Connection(this);
-            restreaming_dialog = new Restreaming(this);
+            restreaming_dialog = new SettingsTabs.Restreaming(this);
             keyboard_dialog = new SettingsTabs.Keyboard(this);
-            joystick_dialog = new Joystick(this);
+            joystick_dialog = new SettingsTabs.Joystick(this);
             interface_dialog = new AppInterface(this);
             video_dialog = new Video(this);
-            tracking_dialog = new Tracking(this);
-            voice_alerts_dialog = new VoiceAlerts(this);
-            joystick_custom_dialog = new JoystickCustom(this);
+            tracking_dialog = new SettingsTabs.Tracking(this);
+            voice_alerts_dialog = new SettingsTabs.VoiceAlerts(this);
+            joystick_custom_dialog = new SettingsTabs.JoystickCustom(this);
 
             if (!string.IsNullOrEmpty(chapter))
                 Status.prevSettingsItem = chapter;

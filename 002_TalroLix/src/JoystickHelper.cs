@@ -11,7 +11,7 @@ namespace TalroLix
     {
         static public List<JoystickDevice> devices = new List<JoystickDevice>();
         static private DirectInput directInput = new DirectInput();
-        static private Joystick directInputJoystick = null;
+        static private SharpDX.DirectInput.Joystick directInputJoystick = null;
         static private Controller xinputController = null;
         static public JoystickValuesNew joystickValues = new JoystickValuesNew();
         static public JoystickType currentType = JoystickType.None;
@@ -158,7 +158,7 @@ namespace TalroLix
                 case JoystickType.DirectInput:
                     try
                     {
-                        directInputJoystick = new Joystick(directInput, new Guid(guid));
+                        directInputJoystick = new SharpDX.DirectInput.Joystick(directInput, new Guid(guid));
                         // The buffer size is set before Acquire, since DirectInput rejects buffer
                         // changes once the device is acquired.
                         directInputJoystick.Properties.BufferSize = 128;
@@ -358,6 +358,13 @@ namespace TalroLix
             }
             return JoystickHelper.joystickValues;
         }
+    }
+
+    public enum JoystickType
+    {
+        None,
+        DirectInput,
+        XInput
     }
 
     public class JoystickDevice

@@ -1,4 +1,3 @@
-using TalroLix.Windows;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -27,7 +27,7 @@ namespace TalroLix
         public License license_dialog;
         public WiFi wifi_dialog;
         public SystemItem system_dialog;
-        public Camera camera_dialog;
+        public BoardSettingsTabs.Camera camera_dialog;
         public Display display_dialog;
         public Streaming streaming_dialog;
         public Recording recording_dialog;
@@ -69,7 +69,7 @@ namespace TalroLix
             license_dialog = new License(this);
             wifi_dialog = new WiFi(this);
             system_dialog = new SystemItem(this);
-            camera_dialog = new Camera(this);
+            camera_dialog = new BoardSettingsTabs.Camera(this);
             display_dialog = new Display(this);
             streaming_dialog = new Streaming(this);
             recording_dialog = new Recording(this);

@@ -10,7 +10,6 @@ using System.Windows.Threading;
 using GLib;
 using Gst;
 using Application = System.Windows.Application;
-using Log = TalroLix.DebugLogWindow;
 using Panel = System.Windows.Forms.Panel;
 using Process = System.Diagnostics.Process;
 using Thread = System.Threading.Thread;

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Timers;
-using Log = TalroLix.DebugLogWindow;
 
 namespace TalroLix
 {

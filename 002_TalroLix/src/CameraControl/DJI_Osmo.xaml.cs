@@ -1,5 +1,4 @@
 using TalroLix.CameraControl;
-using TalroLix.Supporting;
 using System;
 using System.Globalization;
 using System.Text;

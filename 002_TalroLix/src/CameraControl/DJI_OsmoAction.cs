@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Text;
 using System.Globalization;
-using UDPReceive;
 using System.Reflection.Emit;
 using System.Windows.Media;
 

@@ -15,7 +15,6 @@ using Newtonsoft.Json.Linq;
 using QRCoder;
 using SharpDX.XInput;
 using static QRCoder.PayloadGenerator;
-using static Logic.RemoteIDHelper;
 using static System.Net.Mime.MediaTypeNames;
 using Brushes = System.Windows.Media.Brushes;
 using ComboBox = System.Windows.Controls.ComboBox;

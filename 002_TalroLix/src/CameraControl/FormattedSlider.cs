@@ -4,10 +4,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 
-namespace TalroLix.CameraControl
+namespace TalroLix
 {
     public class FormattedSlider: Slider
     {
+        public string ValueFormat { get; set; } = "F0";
+
         protected override void OnThumbDragStarted(DragStartedEventArgs e)
         {
             base.OnThumbDragStarted(e);
@@ -21,14 +23,15 @@ namespace TalroLix.CameraControl
         }
 
         /// <summary>
-        /// The slider's built-in drag tooltip is overwritten to show the value with no decimals.
+        /// The slider's built-in drag tooltip is overwritten to show the value in ValueFormat, with
+        /// no decimals unless the XAML sets another format.
         /// Failures are swallowed so a drag is never interrupted.
         /// </summary>
         private void FormatAutoToolTipContent()
         {
             try
             {
-                this.AutoToolTip.Content = this.Value.ToString("F0");
+                this.AutoToolTip.Content = this.Value.ToString(ValueFormat);
             }
             catch (Exception e)
             {

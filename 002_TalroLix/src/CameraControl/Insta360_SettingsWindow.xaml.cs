@@ -1,4 +1,3 @@
-using TalroLix.ViewMC;
 using System;
 using System.Timers;
 using System.Windows;

@@ -6,9 +6,6 @@ using System.Windows.Media.Imaging;
 using System.Text;
 using System.Globalization;
 using System.Threading;
-using Gstreamer;
-using static TalroLix.Constants;
-using Tiff;
 using SharpDX.DirectInput;
 using System.Net.Sockets;
 

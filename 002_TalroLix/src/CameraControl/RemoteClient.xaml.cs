@@ -1,4 +1,3 @@
-using TalroLix.CameraControl.Elements;
 using System;
 using System.Globalization;
 using System.Text;

@@ -1,4 +1,3 @@
-using TalroLix.UI;
 using System;
 using System.Windows;
 using System.Windows.Controls;

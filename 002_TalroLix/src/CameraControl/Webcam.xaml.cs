@@ -1,8 +1,3 @@
-using TalroLix.Joystick;
-using TalroLix.Overlays;
-using TalroLix.Overlays.MagicSight;
-using TalroLix.Overlays.SenPTZContro;
-using TalroLix.Overlays.Tau;
 using System;
 using System.Globalization;
 using System.Linq;
@@ -10,7 +5,6 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using TalroLix.CommonItems;
 
 namespace TalroLix.CameraControl
 {

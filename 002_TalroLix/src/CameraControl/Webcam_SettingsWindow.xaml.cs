@@ -1,4 +1,3 @@
-using TalroLix.CommonItems;
 using System;
 using System.Collections.Generic;
 using System.Windows;

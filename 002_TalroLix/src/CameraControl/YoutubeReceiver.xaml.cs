@@ -7,7 +7,6 @@ using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Cosmo_Viewer;
 using Newtonsoft.Json;
 using SharpDX;
 using Application = System.Windows.Application;

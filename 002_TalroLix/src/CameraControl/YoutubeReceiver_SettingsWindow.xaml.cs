@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using TalroLix.CameraControl;
-using Cosmo_Viewer;
 using Newtonsoft.Json;
 
 namespace TalroLix.CameraControl

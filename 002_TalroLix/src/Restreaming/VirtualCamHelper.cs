@@ -1,5 +1,4 @@
 using System;
-using TalroLix.Utils;
 
 namespace TalroLix.Restreaming
 {
