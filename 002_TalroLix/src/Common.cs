@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -136,6 +140,19 @@ namespace TalroLix
             string s_str = (s >= 10) ? s.ToString() : "0" + s.ToString();
 
             return $"{m_str}:{s_str}";
+        }
+
+        public static double ToDouble(string value, NumberFormatInfo nfi)
+        {
+            return Convert.ToDouble(value, nfi);
+        }
+
+        /// <summary>
+        /// The descendants in the visual tree of type T with the given name.
+        /// </summary>
+        public static IEnumerable<T> FindChildrenByName<T>(this DependencyObject parent, string name) where T : FrameworkElement
+        {
+            return BoardSettingsTabs.RC.FindVisualChildren<T>(parent).Where(x => x.Name == name);
         }
 
         /// <summary>

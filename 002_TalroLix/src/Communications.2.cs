@@ -258,7 +258,7 @@ namespace TalroLix
 
                         try
                         {
-                            Status.overlay.board_temperature = (int)data[18];
+                            Status.overlay.board_temperature = data[18];
                         }
                         catch
                         {
@@ -267,7 +267,7 @@ namespace TalroLix
 
                         try
                         {
-                            Status.overlay.board_cpu_load = (int)data[53];
+                            Status.overlay.board_cpu_load = data[53];
                         }
                         catch
                         {

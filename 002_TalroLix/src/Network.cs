@@ -78,6 +78,15 @@ namespace TalroLix
         };
 
         /// <summary>
+        /// Second byte of a client binary data packet that carries audio for the box: the number
+        /// the protocol gives audio in the packet header.
+        /// </summary>
+        public enum CommandType
+        {
+            audiodata = PacketType.AUDIO,
+        };
+
+        /// <summary>
         /// Pack = 1 keeps the fields at offsets 0,1,2,4,8 with no padding. The receive path decodes
         /// those same offsets by hand in little-endian order.
         /// </summary>

@@ -346,7 +346,7 @@ namespace TalroLix
                 if(network.devices[i]!=null)
                 {
                     byte[] buf = new byte[1];
-                    buf[0] = (byte)Network.PacketType.randompreview;
+                    buf[0] = (byte)PacketParser.PacketPayloadType.PACKET_PREVIEW_REQUEST;
 
                     network?.Send(buf, buf.Length, network.devices[i].Host, network.devices[i].Port);
                 }
@@ -378,7 +378,7 @@ namespace TalroLix
             if (len < 2) len = 2;
 
             byte[] buf = new byte[len];
-            buf[0] = (byte)Network.PacketType.alive;
+            buf[0] = (byte)PacketParser.PacketPayloadType.PACKET_CLIENT_ALIVE;
             buf[1] = tele;
 
             // currentDevice must not be null here. ConnCheckTimer keeps firing after
@@ -694,9 +694,9 @@ namespace TalroLix
 
         public static void SendAudioBack(byte[] data)
         {
-            // Return audio prefers the TCP link. Without it, the audio is wrapped as a
-            // CMD/audiodata packet, with the two header bytes followed by the raw data, and sent
-            // over UDP.
+            // Return audio prefers the TCP link. Without it, the audio is wrapped as a client
+            // binary data packet of type audiodata, with the two header bytes followed by the raw
+            // data, and sent over UDP.
             if (audioTcpClient.isConnected())
             {
                 audioTcpClient.Send(data);
@@ -704,7 +704,7 @@ namespace TalroLix
             else
             {
                 byte[] buf = new byte[2 + data.Length];
-                buf[0] = (byte)Network.PacketType.CMD;
+                buf[0] = (byte)PacketParser.PacketPayloadType.PACKET_CLIENT_BINARY_DATA;
                 buf[1] = (byte)Network.CommandType.audiodata;
 
                 Buffer.BlockCopy(data, 0, buf, 2, data.Length);
@@ -769,9 +769,9 @@ namespace TalroLix
                 String addr = currentDevice?.Addr;
 
                 byte[] buf = new byte[1];
-                buf[0] = (byte)Network.PacketType.connect;
+                buf[0] = (byte)PacketParser.PacketPayloadType.PACKET_CLIENT_GONE;
 
-                // A one-byte connect-type packet is sent to the device as it is released. It is
+                // A one-byte client-gone packet is sent to the device as it is released. It is
                 // sent before currentDevice is cleared, because the address is needed for the
                 // send.
                 network.Send(buf, buf.Length, currentDevice.Host, currentDevice.Port);
@@ -834,10 +834,18 @@ namespace TalroLix
         }
 
         /// <summary>
-        /// Packs three 16-bit values little-endian after the cmd and type bytes, for 8 bytes in
-        /// all. Negative shorts keep their two's-complement bits, so -2 becomes 0xFE 0xFF.
+        /// Numbers of the binary commands, as the camera panels send them: the command is the
+        /// client binary data packet (5), and zoom's second byte tells the zoom.
         /// </summary>
-        public static void SendBinaryCommand(byte cmd, byte type, short value1, short value2, short value3)
+        public enum CommandsBinary { MOVE_SPEED = 5, ZOOM = 5 }
+        public enum HardwareCommandZoom { DIGITAL = 1, OPTICAL = 2 }
+
+        /// <summary>
+        /// Packs three 16-bit values little-endian after the cmd and type bytes, for 8 bytes in
+        /// all. Negative shorts keep their two's-complement bits, so -2 becomes 0xFE 0xFF. Values
+        /// left out are sent as 0.
+        /// </summary>
+        public static void SendBinaryCommand(byte cmd, byte type, short value1, short value2 = 0, short value3 = 0)
         {
             ushort _value1 = (ushort)value1;
             ushort _value2 = (ushort)value2;

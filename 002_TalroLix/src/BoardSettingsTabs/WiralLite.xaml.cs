@@ -240,7 +240,7 @@ namespace TalroLix.BoardSettingsTabs
             save_status.Content = "saved";
 
             // After saving, the owner switches to its menu16 page.
-            owner.SelectMenu(owner.menu16);
+            owner.SelectMenu(owner.menu16, "");
         }
 
         private void SaveButton_Click(object sender, RoutedEventArgs e)

@@ -1361,9 +1361,9 @@ namespace TalroLix.CameraControl
 
         public void ParseJoystick()
         {
-            double x1 = Joystick.Channels[(int)Joystick.Axis.X1].value;
-            double x2 = Joystick.Channels[(int)Joystick.Axis.X2].value;
-            double thr1 = Joystick.Channels[(int)Joystick.Axis.THR1].value;
+            double x1 = Joystick.Channels[(int)Joystick.Actions.MOVE_PAN].value;
+            double x2 = Joystick.Channels[(int)Joystick.Actions.MOVE_TILT].value;
+            double thr1 = Joystick.Channels[(int)Joystick.Actions.MOVE_ROLL].value;
 
             // Axis values are scaled by Int16.MaxValue, so a full deflection of 1.0 sends 32767,
             // the same range the mouse path reaches at ±0.5.

@@ -819,7 +819,7 @@ namespace TalroLix.CameraControl
             switch (id)
             {
                 // PHOTO/VIDEO
-                case (int)Joystick.Trigger.BUTTON_NEXT:
+                case (int)Joystick.Triggers.CAMERA_MODE_TOGGLE:
                     // Acts only on the press (state true); the release is ignored.
                     if(state)
                     {
@@ -837,7 +837,7 @@ namespace TalroLix.CameraControl
                     }
                     break;
                 // REC/SHOT
-                case (int)Joystick.Trigger.BUTTON_PREVIOUS:
+                case (int)Joystick.Triggers.REC_SHOT:
                     if (state)
                     {
                         switch (camera_mode)

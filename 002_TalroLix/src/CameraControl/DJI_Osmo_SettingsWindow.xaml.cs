@@ -31,7 +31,7 @@ namespace TalroLix.CameraControl
         /// setting. Most settings read the text value, while focus_assistant reads value_int as bit
         /// flags.
         /// </summary>
-        public void Parse(string param, string value, int value_int)
+        public void Parse(string param, string value, int value_int = 0)
         {
             // Setting controls here raises their change events, such as SelectionChanged on the
             // resolution combo. The flag makes those handlers return early so a status update is

@@ -529,19 +529,19 @@ namespace TalroLix.CameraControl
 						// upside down.
 						if (recordActive)
 						{
-							if (MediaHelper.camera.GetFlipMethod() != GstPluginsBadCsharp.Enums.VideoFlipMethod.Identity)
-								MediaHelper.camera.SetFlipMethod(GstPluginsBadCsharp.Enums.VideoFlipMethod.Identity);
+							if (MediaHelper.camera.GetFlipMethod() != 0)
+								MediaHelper.camera.SetFlipMethod(0);
 						}
 						else
 						{
-							if (MediaHelper.camera.GetFlipMethod() != GstPluginsBadCsharp.Enums.VideoFlipMethod.Rotate180)
-								MediaHelper.camera.SetFlipMethod(GstPluginsBadCsharp.Enums.VideoFlipMethod.Rotate180);
+							if (MediaHelper.camera.GetFlipMethod() != 2)
+								MediaHelper.camera.SetFlipMethod(2);
 						}
 					}
 					else
 					{
-						if (MediaHelper.camera.GetFlipMethod() != GstPluginsBadCsharp.Enums.VideoFlipMethod.Identity)
-							MediaHelper.camera.SetFlipMethod(GstPluginsBadCsharp.Enums.VideoFlipMethod.Identity);
+						if (MediaHelper.camera.GetFlipMethod() != 0)
+							MediaHelper.camera.SetFlipMethod(0);
 					}
 				}
 

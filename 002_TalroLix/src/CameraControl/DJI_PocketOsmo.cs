@@ -473,7 +473,7 @@ public partial class DJI_PocketOsmo : UserControl, CameraControlInterface
                         if (MediaHelper.camera.GetFlipMethod()!=0) MediaHelper.camera.SetFlipMethod(0);
                     } else
                     {
-                        if (MediaHelper.camera.GetFlipMethod()!=MediaHelper.Camera.FlipMethod.UpsideDown) MediaHelper.camera.SetFlipMethod( MediaHelper.Camera.FlipMethod.UpsideDown);
+                        if (MediaHelper.camera.GetFlipMethod()!=2) MediaHelper.camera.SetFlipMethod( 2);
                     }
                 } else
                 {

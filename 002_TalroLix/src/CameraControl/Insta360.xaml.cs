@@ -57,7 +57,7 @@ namespace TalroLix.CameraControl
             joystickTimer.Elapsed += JoystickTimer_Elapsed;
             joystickTimer.Start();
             Joystick.onTriggerChanged += Joystick_onTriggerChanged;
-            this.sidePanel = new PanelControl(PanelControl.Type.Vertical, sidePanelSize: 130, edgeAreaSize: 20, this.ControlBlockRight);
+            this.sidePanel = new PanelControl(PanelControl.Type.Vertical, 130, 20, this.ControlBlockRight);
             this.sidePanel.donthide = false;
         }
 
@@ -823,9 +823,9 @@ namespace TalroLix.CameraControl
 
         public void ParseJoystick()
         {
-            double pan = Joystick.Channels[(int)Joystick.AntMouseAxis.AXIS_PAN].value;
-            double tilt = Joystick.Channels[(int)Joystick.AntMouseAxis.AXIS_TILT].value;
-            double zoom = Joystick.Channels[(int)Joystick.AntMouseAxis.AXIS_ZOOM_IN_OUT].value;
+            double pan = Joystick.Channels[(int)Joystick.Actions.MOVE_PAN].value;
+            double tilt = Joystick.Channels[(int)Joystick.Actions.MOVE_TILT].value;
+            double zoom = Joystick.Channels[(int)Joystick.Actions.MOVE_ROLL].value;
 
             // Each axis is scaled by 32767. Only a change on any axis is sent, so a stick held
             // still produces no traffic.
@@ -848,9 +848,9 @@ namespace TalroLix.CameraControl
 
             switch (id)
             {
-                case (int)Joystick.AntMouseButton.BTN_RECORD: //record
+                case (int)Joystick.Triggers.REC_SHOT: //record
                     break;
-                case (int)Joystick.AntMouseButton.BTN_RESET:
+                case (int)Joystick.Triggers.CENTER_POSITION:
                     if (state)
                     {
                         // Unlike the reset button, the joystick reset sets the second angle to -90
@@ -859,7 +859,7 @@ namespace TalroLix.CameraControl
                         NetworkHelper.SendString("!{\"cmd\":\"view\",\"param\":\"zoom\",\"value\":\"2\",\"value2\":\"0\",\"value3\":\"0\"}");
                     }
                     break;
-                case (int)Joystick.AntMouseButton.BTN_ZOOM_IN: //zoom in
+                case (int)Joystick.Triggers.OPTICAL_ZOOM_IN: //zoom in
                     {
                         short zoom = -(short)(1 * 3.27);
                         // A press sends the zoom step, and the release (state false) sends 0 to
@@ -867,7 +867,7 @@ namespace TalroLix.CameraControl
                         NetworkHelper.SendBinaryCommand(5, 1, (!state) ? (short)0 : zoom, 0, 0);
                     }
                     break;
-                case (int)Joystick.AntMouseButton.BTN_ZOOM_OUT: //zoom out
+                case (int)Joystick.Triggers.OPTICAL_ZOOM_OUT: //zoom out
                     {
                         short zoom = (short)(100 * 3.27);
                         NetworkHelper.SendBinaryCommand(5, 1, (!state) ? (short)0 : zoom, 0, 0);

@@ -1263,4 +1263,17 @@ namespace TalroLix.CameraControl
         }
         #endregion joystick
     }
+
+    /// <summary>
+    /// Numbers of the binary camera commands, as the other camera panels send them: byte 0 is the
+    /// client binary data packet (5), byte 1 the kind of move or zoom. A binary state answer has
+    /// byte 1 = 0, binary telemetry v1.
+    /// </summary>
+    public static class CameraBinaryProtocol
+    {
+        public enum CAMERA_COMMANDS { MOVE = 5, ZOOM = 5 }
+        public enum CAMERA_MOVE { MOVE = 0 }
+        public enum CAMERA_ZOOM { DIGITAL = 1, OPTICAL = 2, GOTO = 3 }
+        public enum CAMERA_RESPONSE { STATE = 0 }
+    }
 }
