@@ -38,7 +38,7 @@ namespace TalroLix
 
         public static bool show_restream_window_option = false;
 
-        public static Overlay overlay = null;
+        public static Overlay overlay;
 
         public static bool disable_video_decoding = false;
         public static bool disable_video2_decoding = false;

@@ -10,15 +10,20 @@ namespace TalroLix.Tests
     /// </summary>
     public class RestarterTests
     {
-        static string BinDir()
+        public static string RepoDir()
         {
             string dir = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(dir, "TalroLix.sln")))
                 dir = Path.GetDirectoryName(dir);
+            return dir;
+        }
+
+        static string BinDir()
+        {
 #if DEBUG
-            return Path.Combine(dir, "bin", "Debug");
+            return Path.Combine(RepoDir(), "bin", "Debug");
 #else
-            return Path.Combine(dir, "bin", "Release");
+            return Path.Combine(RepoDir(), "bin", "Release");
 #endif
         }
 
@@ -43,6 +48,21 @@ namespace TalroLix.Tests
         public void RejectsAMissingOrBadPid(string arg, string message)
         {
             Assert.Equal(message, Run(arg, 10000).Trim());
+        }
+
+        [Fact]
+        public void WaitsForTheViewerToEndThenStartsItAgain()
+        {
+            using var viewer = Process.Start("sleep", "2");
+            var watch = Stopwatch.StartNew();
+
+            string output = Run(viewer.Id.ToString(), 20000);
+
+            Assert.True(viewer.HasExited);
+            Assert.True(watch.ElapsedMilliseconds >= 1500);
+            Assert.Contains("Restarting TalroLix...", output);
+            // Printed once TalroLix.exe, built beside the restarter, has been started.
+            Assert.Contains("Good luck!", output);
         }
     }
 }
