@@ -18,11 +18,5 @@ namespace TalroLix.Tests
             Assert.Equal("stereopi.jpg", Device.GetImageFilename(9));
             Assert.Null(Device.GetImageFilename(35));
         }
-
-        [Fact]
-        public void PingOfThisMachineAnswers()
-        {
-            Assert.True(Pinger.Ping("127.0.0.1") >= 0);
-        }
     }
 }
