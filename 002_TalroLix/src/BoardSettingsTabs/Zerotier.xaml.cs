@@ -106,12 +106,6 @@ namespace TalroLix.BoardSettingsTabs
             return value.Replace("<br>", "\n").Trim();
         }
 
-        private static string EscapeJson(string value)
-        {
-            string quoted = JsonConvert.ToString(value ?? "");
-            return quoted.Substring(1, quoted.Length - 2);
-        }
-
         /// <summary>
         /// Sends all four tabs in one message: value2/value3 ZeroTier, value4/value5 WireGuard,
         /// value6/value7 Tailscale, value8/value9 OpenVPN (enable flag, then the user's text).
@@ -119,10 +113,10 @@ namespace TalroLix.BoardSettingsTabs
         void Save()
         {
             string cmd = "{\"cmd\":\"updateconfig\",\"param\":\"zerotier\",\"value\":\"params\",";
-            cmd += "\"value2\":\"" + (zerotier_enabled_field.IsChecked.Value ? "1" : "0") + "\",\"value3\":\"" + EscapeJson(zerotier_network_field.Text.Trim()) + "\",";
-            cmd += "\"value4\":\"" + (wireguard_enabled_field.IsChecked.Value ? "1" : "0") + "\",\"value5\":\"" + EscapeJson(wireguard_config_field.Text) + "\",";
-            cmd += "\"value6\":\"" + (tailscale_enabled_field.IsChecked.Value ? "1" : "0") + "\",\"value7\":\"" + EscapeJson(tailscale_authkey_field.Text.Trim()) + "\",";
-            cmd += "\"value8\":\"" + (openvpn_enabled_field.IsChecked.Value ? "1" : "0") + "\",\"value9\":\"" + EscapeJson(openvpn_config_field.Text) + "\"";
+            cmd += "\"value2\":\"" + (zerotier_enabled_field.IsChecked.Value ? "1" : "0") + "\",\"value3\":" + JsonConvert.ToString(zerotier_network_field.Text.Trim()) + ",";
+            cmd += "\"value4\":\"" + (wireguard_enabled_field.IsChecked.Value ? "1" : "0") + "\",\"value5\":" + JsonConvert.ToString(wireguard_config_field.Text) + ",";
+            cmd += "\"value6\":\"" + (tailscale_enabled_field.IsChecked.Value ? "1" : "0") + "\",\"value7\":" + JsonConvert.ToString(tailscale_authkey_field.Text.Trim()) + ",";
+            cmd += "\"value8\":\"" + (openvpn_enabled_field.IsChecked.Value ? "1" : "0") + "\",\"value9\":" + JsonConvert.ToString(openvpn_config_field.Text);
             cmd += "}";
 
             NetworkHelper.SendString(cmd);
