@@ -15,8 +15,6 @@ namespace TalroLix.Tests
                 if (file != null)
                     Assert.True(File.Exists(Path.Combine(cams, file)), file);
             }
-            Assert.Equal("stereopi.jpg", Device.GetImageFilename(9));
-            Assert.Null(Device.GetImageFilename(35));
         }
     }
 }

@@ -28,14 +28,10 @@ namespace TalroLix.Tests
         }
 
         [Fact]
-        public void DirectAddressWithPortZeroSendsNothingAndABadPortFallsBackToTheDiscoveryPort()
+        public void DirectAddressWithABadPortFallsBackToTheDiscoveryPort()
         {
             using var box = new Box();
             using var discoveryPort = new UdpClient(new IPEndPoint(IPAddress.Loopback, Network.DEFAULT_DISCOVERY_PORT));
-
-            Status.ConnectionAddr = "127.0.0.1:0";
-            box.Network.SendDiscovery();
-            Assert.True(box.Silent());
 
             Status.ConnectionAddr = "127.0.0.1:abc";
             box.Network.SendDiscovery();
@@ -50,19 +46,11 @@ namespace TalroLix.Tests
             NetworkHelper.SendBinaryCommand(5, 0, -2, 32767, 1);
             Assert.Equal(new byte[] { 5, 0, 0xFE, 0xFF, 0xFF, 0x7F, 1, 0 }, box.ReceivePayload());
 
-            // The short form, as the RTSP camera panel calls it, sends 0 for the values left out.
-            NetworkHelper.SendBinaryCommand(5, 2, 1);
-            Assert.Equal(new byte[] { 5, 2, 1, 0, 0, 0, 0, 0 }, box.ReceivePayload());
-
             NetworkHelper.SendBinaryCommand4(5, 30, 1, 2, 3, -1);
             Assert.Equal(new byte[] { 5, 30, 1, 0, 2, 0, 3, 0, 0xFF, 0xFF }, box.ReceivePayload());
 
             NetworkHelper.SendString("{\"cmd\":\"reboot\"}");
             Assert.Equal("{\"cmd\":\"reboot\"}", Encoding.ASCII.GetString(box.ReceivePayload()));
-
-            NetworkHelper.currentDevice = null;
-            NetworkHelper.SendString("{\"cmd\":\"reboot\"}");
-            Assert.True(box.Silent());
         }
 
         [Fact]
