@@ -2563,7 +2563,7 @@ namespace TalroLix
 		// Restream info blocks click
 		private void Border_MouseUp(object sender, MouseButtonEventArgs e)
 		{
-			string controlName = ((Border)sender).Name;
+			string controlName = ((FrameworkElement)sender).Name;
 
 			switch(controlName)
 			{
