@@ -69,6 +69,7 @@ namespace TalroLix
 		public bool audio_available = false;
 
 		bool newFirmwareAvailable = false;
+		bool updateClosed = false;
 
 		/// <summary>
 		/// Each alert flag latches after its voice alert plays and clears only when the condition
@@ -442,6 +443,17 @@ namespace TalroLix
 
 			restream_vcam_counter.Content = VirtualCamHelper.FrameCounter.ToString() + " frames";
 
+			// Application update: the file and its percentage while it downloads, then Restart and
+			// Close once it has finished with files replaced. Close hides it for good.
+			if (Update.updateResults.updateNeeded && !updateClosed)
+			{
+				bool restart = Update.updateResults.finished && Update.updateResults.restartNeeded;
+				filename.Text = Update.updateResults.currentFile;
+				progress.Value = Update.updateResults.percentage;
+				update_block1.Visibility = restart ? Visibility.Collapsed : Visibility.Visible;
+				update_block2.Visibility = restart ? Visibility.Visible : Visibility.Collapsed;
+				update_block.Visibility = (restart || !Update.updateResults.finished) ? Visibility.Visible : Visibility.Collapsed;
+			}
 
 			busy = false;
 		}
@@ -3347,6 +3359,7 @@ namespace TalroLix
 
 				case "update_button_close":
 					update_block.Visibility = Visibility.Collapsed;
+					updateClosed = true;
 					break;
 
 				case "log_close":
