@@ -203,6 +203,9 @@ namespace TalroLix
 
 				// Show decoder state
 				ShowDecoderState();
+
+				// Show packet loss while the last packet's counter skipped ahead
+				packetloss_block.Visibility = packet_delta > 1 ? Visibility.Visible : Visibility.Collapsed;
 			}
 			else
 			{
