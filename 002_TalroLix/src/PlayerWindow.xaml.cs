@@ -127,6 +127,9 @@ namespace TalroLix
 
         private void Window_Closed(object sender, EventArgs e)
         {
+            // The microphone's receive thread sends through the network's audio client, which
+            // End clears, so the microphone closes first.
+            Microphone.Close();
             NetworkHelper.End();
             LocalServer.Close();
 
@@ -146,7 +149,6 @@ namespace TalroLix
             Tracking.End();
             Joystick.Close();
             JoystickCustom.Close();
-            Microphone.Close();
 
             AutoMovementsHelper.End();
             BtGimbalHelper.End();
