@@ -78,12 +78,12 @@ namespace TalroLix
         };
 
         /// <summary>
-        /// Second byte of a client binary data packet that carries audio for the box: the number
-        /// the protocol gives audio in the packet header.
+        /// Second byte of a client binary data packet that carries audio for the box. Inferred: the
+        /// tree has no number for it, and 0xFF is one that no binary command here uses.
         /// </summary>
         public enum CommandType
         {
-            audiodata = PacketType.AUDIO,
+            audiodata = 0xFF,
         };
 
         /// <summary>
