@@ -83,6 +83,7 @@ namespace TalroLix
             motorcontrol_dialog = new MotorControl(this);
             wirallite_dialog = new WiralLite(this);
             tailscale_dialog = new Tailscale(this);
+            zerotier_dialog.tailscale_content.Content = tailscale_dialog;
             controls_dialog = new Controls(this);
             logointro_dialog = new LogoIntro(this);
             secondarydevice_dialog = new SecondaryDevice(this);
@@ -388,7 +389,7 @@ namespace TalroLix
                 case "menu14":
                     menuitem_content.Content = zerotier_dialog;
                     zerotier_dialog.Init(tab);
-                    ConfigRequest("zerotier");
+                    ConfigRequest(zerotier_dialog.tab_tailscale.IsSelected ? "tailscale" : "zerotier");
                     isSetted = true;
                     break;
                 case "menu15":
@@ -514,7 +515,8 @@ namespace TalroLix
                         automovement_dialog.ParseConfig(NetworkHelper.boardConfigString);
                         break;
                     case "menu14":
-                        zerotier_dialog.ParseConfig(NetworkHelper.boardConfigString);
+                        if (zerotier_dialog.tab_tailscale.IsSelected) tailscale_dialog.ParseConfig(NetworkHelper.boardConfigString);
+                        else zerotier_dialog.ParseConfig(NetworkHelper.boardConfigString);
                         break;
                     case "menu15":
                         motorcontrol_dialog.ParseConfig(NetworkHelper.boardConfigString);

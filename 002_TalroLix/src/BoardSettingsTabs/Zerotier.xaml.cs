@@ -7,8 +7,9 @@ using Newtonsoft.Json;
 namespace TalroLix.BoardSettingsTabs
 {
     /// <summary>
-    /// VPN settings of the board: one tab each for ZeroTier, WireGuard, Tailscale and OpenVPN,
-    /// all read and written through the "zerotier" config chapter.
+    /// VPN settings of the board: one tab each for ZeroTier, WireGuard and OpenVPN, all read and
+    /// written through the "zerotier" config chapter, and a Tailscale tab that holds the board's
+    /// Tailscale page with its own "tailscale" chapter and Save.
     /// </summary>
     public partial class Zerotier : UserControl
     {
@@ -43,6 +44,7 @@ namespace TalroLix.BoardSettingsTabs
         public void Init(string tab)
         {
             save_status.Content = "";
+            owner.tailscale_dialog.Init(tab);
 
             switch (tab)
             {
@@ -62,6 +64,18 @@ namespace TalroLix.BoardSettingsTabs
         }
 
 
+
+        /// <summary>
+        /// Going to or from the Tailscale tab changes the chapter: the page is asked for again,
+        /// and the Save below, which sends the "zerotier" chapter, is hidden on that tab.
+        /// </summary>
+        private void TabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (!e.AddedItems.Contains(tab_tailscale) && !e.RemovedItems.Contains(tab_tailscale)) return;
+
+            save_row.Visibility = tab_tailscale.IsSelected ? Visibility.Collapsed : Visibility.Visible;
+            owner.SelectMenu(owner.menu14, "");
+        }
 
         public void ParseConfig(string json_string)
         {
@@ -88,10 +102,6 @@ namespace TalroLix.BoardSettingsTabs
             wireguard_config_field.Text = config.wireguard_config ?? "";
             wireguard_status_field.Text = StatusText(config.wireguard_status);
 
-            tailscale_enabled_field.IsChecked = (config.tailscale_enabled == true);
-            tailscale_authkey_field.Text = config.tailscale_authkey ?? "";
-            tailscale_status_field.Text = StatusText(config.tailscale_status);
-
             openvpn_enabled_field.IsChecked = (config.openvpn_enabled == true);
             openvpn_config_field.Text = config.openvpn_config ?? "";
             openvpn_status_field.Text = StatusText(config.openvpn_status);
@@ -107,15 +117,14 @@ namespace TalroLix.BoardSettingsTabs
         }
 
         /// <summary>
-        /// Sends all four tabs in one message: value2/value3 ZeroTier, value4/value5 WireGuard,
-        /// value6/value7 Tailscale, value8/value9 OpenVPN (enable flag, then the user's text).
+        /// Sends the three tabs of the chapter in one message: value2/value3 ZeroTier, value4/value5
+        /// WireGuard, value8/value9 OpenVPN (enable flag, then the user's text).
         /// </summary>
         void Save()
         {
             string cmd = "{\"cmd\":\"updateconfig\",\"param\":\"zerotier\",\"value\":\"params\",";
             cmd += "\"value2\":\"" + (zerotier_enabled_field.IsChecked.Value ? "1" : "0") + "\",\"value3\":" + JsonConvert.ToString(zerotier_network_field.Text.Trim()) + ",";
             cmd += "\"value4\":\"" + (wireguard_enabled_field.IsChecked.Value ? "1" : "0") + "\",\"value5\":" + JsonConvert.ToString(wireguard_config_field.Text) + ",";
-            cmd += "\"value6\":\"" + (tailscale_enabled_field.IsChecked.Value ? "1" : "0") + "\",\"value7\":" + JsonConvert.ToString(tailscale_authkey_field.Text.Trim()) + ",";
             cmd += "\"value8\":\"" + (openvpn_enabled_field.IsChecked.Value ? "1" : "0") + "\",\"value9\":" + JsonConvert.ToString(openvpn_config_field.Text);
             cmd += "}";
 
@@ -129,9 +138,9 @@ namespace TalroLix.BoardSettingsTabs
         }
 
         /// <summary>
-        /// The ZeroTier and Tailscale tabs have a "Clear secret keys" link that asks the board to
-        /// drop that VPN's keys; value2 names the VPN. WireGuard and OpenVPN keys are part of
-        /// their configuration text.
+        /// The ZeroTier tab has a "Clear secret keys" link that asks the board to drop that VPN's
+        /// keys; value2 names the VPN. WireGuard and OpenVPN keys are part of their configuration
+        /// text.
         /// </summary>
         private void TextBlock_MouseDown(object sender, MouseButtonEventArgs e)
         {
@@ -140,9 +149,6 @@ namespace TalroLix.BoardSettingsTabs
             {
                 case "zerotier_clear":
                     vpn = "zerotier";
-                    break;
-                case "tailscale_clear":
-                    vpn = "tailscale";
                     break;
             }
 
@@ -161,9 +167,6 @@ namespace TalroLix.BoardSettingsTabs
         public bool wireguard_enabled;
         public string wireguard_config;
         public string wireguard_status;
-        public bool tailscale_enabled;
-        public string tailscale_authkey;
-        public string tailscale_status;
         public bool openvpn_enabled;
         public string openvpn_config;
         public string openvpn_status;
