@@ -91,8 +91,8 @@ namespace TalroLix.SettingsTabs
             mediamtx_enabled.IsChecked = TalroLix.Restreaming.MediaMTX.Enabled;
             mediamtx_debug_enabled.IsChecked = TalroLix.Restreaming.MediaMTX.DebugEnabled;
             
-            // The bitrate, profile and preset combos get no items in the markup, so SetComboValue
-            // relies on items supplied elsewhere.
+            // The bitrate and preset combos list their items in the markup; the profile combo has
+            // none, so SetComboValue finds no profile to select.
             Common.SetComboValue(rtmp_transcode_bitrate, TalroLix.Restreaming.RTMP.BitrateString);
             Common.SetComboValue(rtmp_transcode_profile, TalroLix.Restreaming.RTMP.Profile);
             Common.SetComboValue(rtmp_transcode_speedpreset, TalroLix.Restreaming.RTMP.SpeedPreset);
