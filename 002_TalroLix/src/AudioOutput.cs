@@ -25,6 +25,7 @@ namespace TalroLix
         System.Timers.Timer timerSlow = null;
         int lost_counter = 0;
         bool needRestart = false;
+        readonly object pipelineLock = new object();
 
         public delegate void Method(string msg);
         public event Method onLog;
@@ -144,7 +145,12 @@ namespace TalroLix
         public void timer_Tick(object sender, EventArgs e)
 		{
 			long time = 0;
-			a_Sink.QueryPosition(Gst.Format.Time, out time);
+			lock (pipelineLock)
+			{
+				if (!ready || a_Sink == null)
+					return;
+				a_Sink.QueryPosition(Gst.Format.Time, out time);
+			}
 
 			// A position that has not moved, or a query that returned 0 or -1, counts as no audio
 			// for this tick.
@@ -212,6 +218,8 @@ namespace TalroLix
 
         public void ClearPipeline()
         {
+            lock (pipelineLock)
+            {
             ready = false;
             try
             {
@@ -252,6 +260,7 @@ namespace TalroLix
 
             // A zero port tells the rest of the program that no audio receiver is listening.
             MediaHelper.audio_0_port = 0;
+            }
         }
 
         static bool audio_available = false;
