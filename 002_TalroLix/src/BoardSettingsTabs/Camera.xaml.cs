@@ -57,6 +57,9 @@ namespace TalroLix.BoardSettingsTabs
                 return;
             }
 
+            if (config == null)
+                return;
+
             enabled_field.IsChecked = (config.enabled == "1");
             camera_param_string.Text = config.camera_params;
 
