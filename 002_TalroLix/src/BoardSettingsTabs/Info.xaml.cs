@@ -347,10 +347,12 @@ namespace TalroLix.BoardSettingsTabs
 
             string app_type_autodetect = allow_autodetection_checkbox.IsChecked.Value ? "1" : "0";
 
-            // Only the first two space-separated words are sent. "Gimbal AA:BB" gives the user
-            // name "Gimbal" and the MAC "AA:BB". Missing words stay "" because the index failures
+            // The text is split at its last space. "My Gimbal AA:BB" gives the user name
+            // "My Gimbal" and the MAC "AA:BB". Missing parts stay "" because the index failures
             // are caught.
-            string[] tmp = current_bt_dev_name.Text.Split(' ');
+            string bt_text = current_bt_dev_name.Text;
+            int bt_sep = bt_text.LastIndexOf(' ');
+            string[] tmp = bt_sep < 0 ? new[] { bt_text } : new[] { bt_text.Substring(0, bt_sep), bt_text.Substring(bt_sep + 1) };
             string bt_username = "";
             try
             {
