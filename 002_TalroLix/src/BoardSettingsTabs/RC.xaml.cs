@@ -287,6 +287,7 @@ namespace TalroLix.BoardSettingsTabs {
                     try {
                         FillRCValues(0, rcChannelsState.ch);
                     } catch {
+                        if (rcChannelsState.ch?.Length > 0) update_enabled[0] = false;
                     }
 
                 }, null);
@@ -311,6 +312,7 @@ namespace TalroLix.BoardSettingsTabs {
                     try {
                         FillRCValues(1, rcChannelsState.ch);
                     } catch {
+                        if (rcChannelsState.ch?.Length > 0) update_enabled[1] = false;
                     }
 
                 }, null);
@@ -493,9 +495,8 @@ namespace TalroLix.BoardSettingsTabs {
                 }
 
 
-                // Always builds exactly 16 rows. config_rc.arr is indexed up to 15 without a
-                // length check, so an array shorter than 16 throws here and stops the rest of
-                // ParseConfig, leaving ui_locked true.
+                // Always builds exactly 16 rows. Rows beyond the end of config_rc.arr keep their
+                // empty defaults.
                 List<UsbButtonsListItem> usbButtonsList = new List<UsbButtonsListItem>();
                 for(int i = 0; i<16; i++)
                 {
@@ -507,7 +508,7 @@ namespace TalroLix.BoardSettingsTabs {
                     item.OnTriggered = "";
                     item.OnUntriggered = "";
                     
-                    if(config_rc.arr != null)
+                    if(config_rc.arr != null && i < config_rc.arr.Count())
                     {
                         if(config_rc.arr[i] != null)
                         {
@@ -537,9 +538,8 @@ namespace TalroLix.BoardSettingsTabs {
                 rc2_crsf_dev_list.Items.Add("");
 
                 // uarts is a comma-separated list of port names, and each one is shown as
-                // "/dev/<name>". There is no null guard, so a config without uarts throws out of
-                // ParseConfig at this point.
-                string[] uarts = config_rc.uarts.Split(',');
+                // "/dev/<name>". A config without uarts lists no ports.
+                string[] uarts = config_rc.uarts?.Split(',') ?? new string[0];
                 foreach (var str in uarts)
                 {
                     string devstr = "/dev/"+str;
@@ -862,8 +862,8 @@ namespace TalroLix.BoardSettingsTabs {
 
                     // Reads channels[ch] for up to 32 rows without checking the array length, so a
                     // reply with fewer channels, or with a null ch, throws partway through; both
-                    // callers wrap this in a catch, so rows already written stay updated and
-                    // update_enabled is left unchanged.
+                    // callers wrap this in a catch, so rows already written stay updated and the
+                    // catch clears update_enabled unless the reply had no channels at all.
                     Table1[ch].Value =        channels[ch].val;
                     Table1[ch].Raw =   channels[ch].raw;
                     Table1[ch].Min =    channels[ch].min;
@@ -998,11 +998,11 @@ namespace TalroLix.BoardSettingsTabs {
                 break;
                 case "sbus_save":
                     sbus_save_status.Text = "";
-                    // SelectedValue is null when nothing is selected, and ToString then throws out
-                    // of the click handler. "Saved" is shown once the string is sent and does not
+                    // SelectedValue is null when nothing is selected, and an empty device is then
+                    // sent. "Saved" is shown once the string is sent and does not
                     // confirm anything from the board.
-                    string rc1_sbus_device = rc1_sbus_dev_list.SelectedValue.ToString();
-                    string rc2_sbus_device = rc2_sbus_dev_list.SelectedValue.ToString();
+                    string rc1_sbus_device = rc1_sbus_dev_list.SelectedValue?.ToString() ?? "";
+                    string rc2_sbus_device = rc2_sbus_dev_list.SelectedValue?.ToString() ?? "";
                     NetworkHelper.SendString("{\"cmd\":\"rc\",\"param\":\"set-sbus-config\",\"value\":\"\",\"value2\":\""+rc1_sbus_device+"\",\"value3\":\""+rc2_sbus_device+"\"}");
                     sbus_save_status.Text = "Saved";
                     
@@ -1010,8 +1010,8 @@ namespace TalroLix.BoardSettingsTabs {
 
                 case "crsf_save":
                     crsf_save_status.Text = "";
-                    string rc1_crsf_device = rc1_crsf_dev_list.SelectedValue.ToString();
-                    string rc2_crsf_device = rc2_crsf_dev_list.SelectedValue.ToString();
+                    string rc1_crsf_device = rc1_crsf_dev_list.SelectedValue?.ToString() ?? "";
+                    string rc2_crsf_device = rc2_crsf_dev_list.SelectedValue?.ToString() ?? "";
                     NetworkHelper.SendString("{\"cmd\":\"rc\",\"param\":\"set-crsf-config\",\"value\":\"\",\"value2\":\""+rc1_crsf_device+"\",\"value3\":\""+rc2_crsf_device+"\"}");
                     crsf_save_status.Text = "Saved";
                     
