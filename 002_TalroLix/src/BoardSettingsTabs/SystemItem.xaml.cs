@@ -440,7 +440,16 @@ namespace TalroLix.BoardSettingsTabs
                 progress_text.Text = "Uploading file...";
             });
 
-            Task.Run(() => UploadFileAsync(url, filename));
+            Task.Run(() => UploadFileAsync(url, filename)).ContinueWith(t =>
+            {
+                string error = "Upload failed: " + (t.Exception != null ? t.Exception.GetBaseException().Message : "the request timed out or was canceled");
+                Log.Show(error);
+                Application.Current.Dispatcher.BeginInvoke((ThreadStart)delegate
+                {
+                    progress.Value = 0;
+                    progress_text.Text = error;
+                });
+            }, TaskContinuationOptions.NotOnRanToCompletion);
         }
     }
 
