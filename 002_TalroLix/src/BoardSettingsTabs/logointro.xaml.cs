@@ -493,6 +493,38 @@ namespace TalroLix.BoardSettingsTabs
             // The upload runs on a thread-pool thread so the UI thread is not blocked. Every
             // control update from the upload goes back through the dispatcher.
             Task t = System.Threading.Tasks.Task.Run(() => UploadFileAsync(url, filename));
+            t.ContinueWith(task =>
+            {
+                App.Current.Dispatcher.BeginInvoke(new System.Threading.ThreadStart(delegate
+                {
+                    string error = "Upload failed: " + (task.Exception != null ? task.Exception.GetBaseException().Message : "the request timed out or was canceled");
+
+                    if (this.isUploadingSplash)
+                    {
+                        splash_status.Content = error;
+                    }
+
+                    if (this.isUploadingIntro)
+                    {
+                        intro_status.Content = error;
+                    }
+
+                    if (this.isUploadingBgAudio)
+                    {
+                        bgaudio_status.Content = error;
+                    }
+
+                    if (this.isUploadingLogo)
+                    {
+                        logo_status.Content = error;
+                    }
+
+                    this.isUploadingIntro = false;
+                    this.isUploadingSplash = false;
+                    this.isUploadingLogo = false;
+                    this.isUploadingBgAudio = false;
+                }));
+            }, TaskContinuationOptions.NotOnRanToCompletion);
         }
 
 
@@ -521,7 +553,7 @@ namespace TalroLix.BoardSettingsTabs
 
                         var response = await httpClient.PostAsync(url, form);
                         // Throws when the box returns a non-success status. When that happens,
-                        // "Done!" is not shown and the flags stay set.
+                        // "Done!" is not shown and UploadFile reports the error instead.
                         response.EnsureSuccessStatusCode();
 
                         // Awaiting the dispatcher operation keeps the stream and client open until
