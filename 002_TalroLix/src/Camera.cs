@@ -655,6 +655,8 @@ namespace TalroLix
                 ready = false;
                 MediaHelper.camera_1_video_port = 0;
                 MediaHelper.camera_1_audio_port = 0;
+                needRestart = true;
+                if (timerSlow != null) timerSlow.Start();
             }
         }
 
@@ -1025,9 +1027,9 @@ namespace TalroLix
                         else
                         {
                             el.SetState(Gst.State.Null);
-                            el.Unref();
-                            el.SyncStateWithParent();
                             el.Ref();
+                            el.SyncStateWithParent();
+                            el.Unref();
                             el.AbortState();
                             el.Unparent();
                             el.Dispose();
@@ -1241,6 +1243,8 @@ namespace TalroLix
                     lost_counter = 0;
                 }
 
+                lost_counter = 0;
+
                 currentPosition = position;
             }
 
@@ -1378,10 +1382,13 @@ namespace TalroLix
             myLog("screenshot bufer mapping ok");
             gst_buffer_map(buffer, mapinfo, 1);
             Gst.MapInfo info = Gst.MapInfo.New(mapinfo);
+            System.Drawing.Bitmap mappedImg = new System.Drawing.Bitmap(incomingwidth, incomingheight, incomingwidth * 3, PixelFormat.Format24bppRgb, info.DataPtr);
+            System.Drawing.Bitmap copyImg = new System.Drawing.Bitmap(mappedImg);
+            mappedImg.Dispose();
+            gst_buffer_unmap(buffer, mapinfo);
             if (loadedSample != IntPtr.Zero) gst_mini_object_unref(loadedSample);
             if (convertedsample != IntPtr.Zero) gst_mini_object_unref(convertedsample);
-            if (buffer != IntPtr.Zero) gst_mini_object_unref(buffer);
-            return new System.Drawing.Bitmap(incomingwidth, incomingheight, incomingwidth * 3, PixelFormat.Format24bppRgb, info.DataPtr);
+            return copyImg;
         }
 
 
