@@ -1169,11 +1169,17 @@ namespace TalroLix.CameraControl
             drone_heading_circle.RenderTransform = rt;
 
 
-            drone_heading_circle.Loaded += (s, e) =>
+            if (!drone_heading_circle.IsLoaded)
             {
-                rt.CenterX = drone_heading_circle.ActualWidth / 2;
-                rt.CenterY = drone_heading_circle.ActualHeight / 2;
-            };
+                RoutedEventHandler onLoaded = null;
+                onLoaded = (s, e) =>
+                {
+                    rt.CenterX = drone_heading_circle.ActualWidth / 2;
+                    rt.CenterY = drone_heading_circle.ActualHeight / 2;
+                    drone_heading_circle.Loaded -= onLoaded;
+                };
+                drone_heading_circle.Loaded += onLoaded;
+            }
         }
         private void ShowHomeHeading(double angle)
         {
@@ -1186,11 +1192,17 @@ namespace TalroLix.CameraControl
             drone_home_circle.RenderTransform = rt;
 
 
-            drone_home_circle.Loaded += (s, e) =>
+            if (!drone_home_circle.IsLoaded)
             {
-                rt.CenterX = drone_home_circle.ActualWidth / 2;
-                rt.CenterY = drone_home_circle.ActualHeight / 2;
-            };
+                RoutedEventHandler onLoaded = null;
+                onLoaded = (s, e) =>
+                {
+                    rt.CenterX = drone_home_circle.ActualWidth / 2;
+                    rt.CenterY = drone_home_circle.ActualHeight / 2;
+                    drone_home_circle.Loaded -= onLoaded;
+                };
+                drone_home_circle.Loaded += onLoaded;
+            }
         }
         private void ShowZeroHeading(double angle)
         {
@@ -1214,11 +1226,17 @@ namespace TalroLix.CameraControl
             drone_zero_circle.RenderTransform = rt;
 
 
-            drone_zero_circle.Loaded += (s, e) =>
+            if (!drone_zero_circle.IsLoaded)
             {
-                rt.CenterX = drone_zero_circle.ActualWidth / 2;
-                rt.CenterY = drone_zero_circle.ActualHeight / 2;
-            };
+                RoutedEventHandler onLoaded = null;
+                onLoaded = (s, e) =>
+                {
+                    rt.CenterX = drone_zero_circle.ActualWidth / 2;
+                    rt.CenterY = drone_zero_circle.ActualHeight / 2;
+                    drone_zero_circle.Loaded -= onLoaded;
+                };
+                drone_zero_circle.Loaded += onLoaded;
+            }
         }
 
         /// <summary>
@@ -1848,7 +1866,7 @@ namespace TalroLix.CameraControl
 
             // A drone key sets only its own axis, but all four axes are sent each time, so keys
             // held together combine.
-            switch (args.Key)
+            switch (args?.Key)
             {
                 case Key.A:
                     if (args != null)
