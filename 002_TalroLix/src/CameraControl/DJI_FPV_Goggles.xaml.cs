@@ -381,12 +381,13 @@ namespace TalroLix.CameraControl
 
         public void onMouseUpUniversal(int X, int Y, uint button)
         {
-            // A release over the right control block clears the origin and returns before the zero
-            // command is sent.
+            // A release over the right control block clears the origin, sends the zero command and
+            // returns.
             if (X > (Status.overlay.Width - ControlBlockRight.ActualWidth))
             {
                 startX = 0;
                 startY = 0;
+                NetworkHelper.SendBinaryCommand(5, 0x00, 0, 0, 0);
                 return;
             }
 
