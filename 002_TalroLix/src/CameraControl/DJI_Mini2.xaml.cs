@@ -446,9 +446,9 @@ namespace TalroLix.CameraControl
                                 this.flight_mode_value.Text = value;
                                 break;
                             case "ftime_left":
-                                // Int32.Parse throws on a non-numeric value here and in the wp_*
-                                // cases, unlike the guarded cases nearby.
-                                int time = Int32.Parse(value);
+                                // A non-numeric value is skipped here and in the wp_* cases, like
+                                // the guarded cases nearby.
+                                if (!Int32.TryParse(value, out int time)) { break; }
                                 this.flight_time_left_value.Text = Common.makeTimeMinSec(time);
                                 break;
                             case "zero_distance":
@@ -563,23 +563,28 @@ namespace TalroLix.CameraControl
                                 this.waypoints_block_out_container.Visibility = (value == "1") ? Visibility.Visible : Visibility.Collapsed;
                                 break;
                             case "wp_distance":
-                                wp_distance = Int32.Parse(value);
+                                if (!Int32.TryParse(value, out int wp_distance_v)) { break; }
+                                wp_distance = wp_distance_v;
                                 this.wp_distance_field.Text = wp_distance.ToString() + "m / " + wp_distance_total.ToString() + "m";
                                 break;
                             case "wp_distance_total":
-                                wp_distance_total = Int32.Parse(value);
+                                if (!Int32.TryParse(value, out int wp_distance_total_v)) { break; }
+                                wp_distance_total = wp_distance_total_v;
                                 this.wp_distance_field.Text = wp_distance.ToString() + "m / " + wp_distance_total.ToString() + "m";
                                 break;
                             case "wp_time":
-                                wp_time = Int32.Parse(value);
+                                if (!Int32.TryParse(value, out int wp_time_v)) { break; }
+                                wp_time = wp_time_v;
                                 this.wp_time_field.Text = Common.makeTimeMinSec(wp_time) + " / " + Common.makeTimeMinSec(wp_time_total);
                                 break;
                             case "wp_time_total":
-                                wp_time_total = Int32.Parse(value);
+                                if (!Int32.TryParse(value, out int wp_time_total_v)) { break; }
+                                wp_time_total = wp_time_total_v;
                                 this.wp_time_field.Text = Common.makeTimeMinSec(wp_time) + " / " + Common.makeTimeMinSec(wp_time_total);
                                 break;
                             case "wp_point":
-                                wp_point = Int32.Parse(value);
+                                if (!Int32.TryParse(value, out int wp_point_v)) { break; }
+                                wp_point = wp_point_v;
                                 // A total of 0 or less means unknown, so only the current point is
                                 // shown, e.g. "3" instead of "3 / 0".
                                 if (wp_point_total > 0)
@@ -592,7 +597,8 @@ namespace TalroLix.CameraControl
                                 }
                                 break;
                             case "wp_point_total":
-                                wp_point_total = Int32.Parse(value);
+                                if (!Int32.TryParse(value, out int wp_point_total_v)) { break; }
+                                wp_point_total = wp_point_total_v;
                                 if (wp_point_total > 0)
                                 {
                                     this.wp_point_field.Text = wp_point.ToString() + " / " + wp_point_total.ToString();
@@ -1232,10 +1238,16 @@ namespace TalroLix.CameraControl
             rt.CenterX = this.drone_heading_circle.ActualWidth / 2;
             rt.CenterY = this.drone_heading_circle.ActualHeight / 2;
             this.drone_heading_circle.RenderTransform = rt;
-            this.drone_heading_circle.Loaded += (s, e) => {
-                rt.CenterX = this.drone_heading_circle.ActualWidth / 2;
-                rt.CenterY = this.drone_heading_circle.ActualHeight / 2;
-            };
+            if (!this.drone_heading_circle.IsLoaded)
+            {
+                RoutedEventHandler onLoaded = null;
+                onLoaded = (s, e) => {
+                    rt.CenterX = this.drone_heading_circle.ActualWidth / 2;
+                    rt.CenterY = this.drone_heading_circle.ActualHeight / 2;
+                    this.drone_heading_circle.Loaded -= onLoaded;
+                };
+                this.drone_heading_circle.Loaded += onLoaded;
+            }
         }
 
         private void ShowHomeHeading(double angle)
@@ -1255,10 +1267,16 @@ namespace TalroLix.CameraControl
             rt.CenterX = this.drone_home_circle.ActualWidth / 2;
             rt.CenterY = this.drone_home_circle.ActualHeight / 2;
             this.drone_home_circle.RenderTransform = rt;
-            this.drone_home_circle.Loaded += (s, e) => {
-                rt.CenterX = this.drone_home_circle.ActualWidth / 2;
-                rt.CenterY = this.drone_home_circle.ActualHeight / 2;
-            };
+            if (!this.drone_home_circle.IsLoaded)
+            {
+                RoutedEventHandler onLoaded = null;
+                onLoaded = (s, e) => {
+                    rt.CenterX = this.drone_home_circle.ActualWidth / 2;
+                    rt.CenterY = this.drone_home_circle.ActualHeight / 2;
+                    this.drone_home_circle.Loaded -= onLoaded;
+                };
+                this.drone_home_circle.Loaded += onLoaded;
+            }
         }
 
         private void ShowZeroHeading(double angle)
@@ -1282,10 +1300,16 @@ namespace TalroLix.CameraControl
             rt.CenterX = this.drone_zero_circle.ActualWidth / 2;
             rt.CenterY = this.drone_zero_circle.ActualHeight / 2;
             this.drone_zero_circle.RenderTransform = rt;
-            this.drone_zero_circle.Loaded += (s, e) => {
-                rt.CenterX = this.drone_zero_circle.ActualWidth / 2;
-                rt.CenterY = this.drone_zero_circle.ActualHeight / 2;
-            };
+            if (!this.drone_zero_circle.IsLoaded)
+            {
+                RoutedEventHandler onLoaded = null;
+                onLoaded = (s, e) => {
+                    rt.CenterX = this.drone_zero_circle.ActualWidth / 2;
+                    rt.CenterY = this.drone_zero_circle.ActualHeight / 2;
+                    this.drone_zero_circle.Loaded -= onLoaded;
+                };
+                this.drone_zero_circle.Loaded += onLoaded;
+            }
         }
 
         public void ShowFocusPoint(double x_percentage, double y_percentage)
