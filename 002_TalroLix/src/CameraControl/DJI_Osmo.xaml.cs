@@ -1039,6 +1039,18 @@ namespace TalroLix.CameraControl
             {
                 if (X > Status.overlay.Width - ControlBlockRight.ActualWidth)
                 {
+                    if (startX != 0 && startY != 0)
+                    {
+                        prev_value1 = 0;
+                        prev_value2 = 0;
+                        NetworkHelper.SendBinaryCommand(
+                            (byte)NetworkHelper.CommandsBinary.MOVE_SPEED,
+                            0,
+                            0,
+                            0,
+                            0
+                        );
+                    }
                     startX = 0;
                     startY = 0;
                     return;
@@ -1152,6 +1164,16 @@ namespace TalroLix.CameraControl
         {
             if (X > Status.overlay.Width - ControlBlockRight.ActualWidth)
             {
+                if (startX != 0 && startY != 0)
+                {
+                    NetworkHelper.SendBinaryCommand(
+                        (byte)NetworkHelper.CommandsBinary.MOVE_SPEED,
+                        0,
+                        0,
+                        0,
+                        0
+                    );
+                }
                 startX = 0;
                 startY = 0;
                 return;
