@@ -688,8 +688,8 @@ namespace TalroLix.CameraControl
         public void onMouseWheelUniversal(int Rotation)
         {
             // One standard wheel notch (Rotation = 120) maps to 0x7FFF, the full positive zoom. A
-            // multi-notch delta such as 240 gives 65534, which does not fit a short.
-            short value = (short)((double)Rotation / (double)120 * 0x7FFF);
+            // multi-notch delta such as 240 gives 65534, which is held at full speed.
+            short value = (short)Math.Max(-0x7FFF, Math.Min(0x7FFF, (double)Rotation / (double)120 * 0x7FFF));
             NetworkHelper.SendBinaryCommand(5, 0, 0, 0, value);
         }
 
