@@ -1020,6 +1020,7 @@ namespace TalroLix.CameraControl
             {
                 startX = 0;
                 startY = 0;
+                NetworkHelper.SendBinaryCommand(0x05, 0, 0, 0, 0);
                 return;
             }
 
