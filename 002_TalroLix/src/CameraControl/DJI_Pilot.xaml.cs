@@ -925,7 +925,7 @@ namespace TalroLix.CameraControl
 					if (Slider_locked == manual_focus_slider)
 					{
 						manual_focus_value_field.Text = ("MF " + val.ToString("F1", Status.nfi));
-						NetworkHelper.SendString("!{\"cmd\":\"focus\",\"param\":\"manual\",\"value\":\"" + val.ToString() + "\"}");
+						NetworkHelper.SendString("!{\"cmd\":\"focus\",\"param\":\"manual\",\"value\":\"" + val.ToString(nfi) + "\"}");
 					}
 					break;
 				case "ir_min_temp_slider":
