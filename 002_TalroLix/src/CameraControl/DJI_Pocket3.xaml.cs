@@ -1306,7 +1306,7 @@ namespace TalroLix.CameraControl
 
 						// rows = 7, cols = 11
 						// first row first cell index = 0, first row last cell index = 11
-						// last row first cell index = 72, last row last cell index = 83
+						// last row first cell index = 84, last row last cell index = 95
 
 						double col = Math.Round((X / this.ActualWidth) * 11.0);
 						// The point is snapped to a grid of 12 columns (0..11) by 8 rows (0..7)
@@ -1344,6 +1344,7 @@ namespace TalroLix.CameraControl
 						{
 							startX = 0.0;
 							startY = 0.0;
+							NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
 							break;
 						}
 
