@@ -780,13 +780,14 @@ namespace TalroLix.CameraControl {
 
         /// <summary>
         /// Releasing the mouse outside the right block always sends a zero-speed command. A release
-        /// over the right block only clears the origin and sends no stop.
+        /// over the right block clears the origin and sends a stop only if a drag speed was sent.
         /// </summary>
         public void onMouseUpUniversal(int X, int Y, uint button) {
             {
                 if (X > Status.overlay.Width - ControlBlockRight.ActualWidth) {
                     startX = 0;
                     startY = 0;
+                    if (prev_value1 != 0 || prev_value2 != 0) NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
                     return;
                 }
 
