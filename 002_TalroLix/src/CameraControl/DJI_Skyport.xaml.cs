@@ -754,7 +754,7 @@ namespace TalroLix.CameraControl
                             focus_block.Visibility = Visibility.Visible;
 
                             // Telemetry doesn't move the MF slider while the mouse is over it.
-                            if (Slider_locked != manual_focus_slider)
+                            if (Slider_locked != manual_focus_slider && shots_left != 0)
                             {
                                 manual_focus_value_field.Text = "MF " + focus_percentage.ToString("F1", Status.nfi);
                                 manual_focus_slider.Value = focus_percentage;
@@ -1227,7 +1227,7 @@ namespace TalroLix.CameraControl
                     manual_focus_value_field.Text = "MF " + value.ToString("F1", Status.nfi);
 
 
-                    NetworkHelper.SendString("!{\"cmd\":\"focus\",\"param\":\"manual\",\"value\":\"" + value.ToString() + "\"}");
+                    NetworkHelper.SendString("!{\"cmd\":\"focus\",\"param\":\"manual\",\"value\":\"" + value.ToString(nfi) + "\"}");
                     break;
                 case "ir_min_temp_slider":
                     if (Slider_locked != ir_min_temp_slider) return;
