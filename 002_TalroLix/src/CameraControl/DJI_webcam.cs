@@ -223,7 +223,7 @@ namespace TalroLix.CameraControl
 
                             // The slider is not overwritten while the pointer is over it, so
                             // telemetry cannot fight a user who is dragging it.
-                            if (Slider_locked != dzoom_slider)
+                            if (Slider_locked != dzoom_slider && !double.IsNaN(dzoom) && !double.IsInfinity(dzoom))
                             {
                                 dzoom_slider.Value = dzoom;
                             }
@@ -426,6 +426,12 @@ namespace TalroLix.CameraControl
             // there never drive the mount.
             if (X > Status.overlay.Width - ControlBlockRight.ActualWidth)
             {
+                if ((startX != 0) || (startY != 0))
+                {
+                    prev_value1 = 0;
+                    prev_value2 = 0;
+                    NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
+                }
                 startX = 0;
                 startY = 0;
                 return;
@@ -509,6 +515,12 @@ namespace TalroLix.CameraControl
         {
             if (X > Status.overlay.Width - ControlBlockRight.ActualWidth)
             {
+                if ((startX != 0) || (startY != 0))
+                {
+                    prev_value1 = 0;
+                    prev_value2 = 0;
+                    NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
+                }
                 startX = 0;
                 startY = 0;
                 return;
