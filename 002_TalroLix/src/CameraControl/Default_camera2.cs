@@ -251,12 +251,18 @@ namespace TalroLix.CameraControl
         }
         public void onMouseUpUniversal(int X, int Y, uint button)
         {
-            // A release over the right panel clears the drag but sends no stop command, so
-            // movement stays at the last speed sent.
+            // A release over the right panel clears the drag and sends a stop command if a
+            // mouse speed was sent, so movement does not continue at the last speed.
             if (X > Status.overlay.Width - ControlBlockRight.ActualWidth)
             {
                 startX = 0;
                 startY = 0;
+                if ((prev_value1 != 0) || (prev_value2 != 0))
+                {
+                    prev_value1 = 0;
+                    prev_value2 = 0;
+                    NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
+                }
                 return;
             }
 
