@@ -386,13 +386,14 @@ namespace TalroLix.CameraControl
             {
                 startX = 0;
                 startY = 0;
+                NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
                 return;
             }
 
             startX = 0;
             startY = 0;
             // Releasing the button sends zero speed to stop movement. A release over the right
-            // panel only clears the origin and sends no stop.
+            // panel also clears the origin and sends the stop.
             NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
         }
 
