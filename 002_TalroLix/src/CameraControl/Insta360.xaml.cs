@@ -861,7 +861,7 @@ namespace TalroLix.CameraControl
                     break;
                 case (int)Joystick.Triggers.OPTICAL_ZOOM_IN: //zoom in
                     {
-                        short zoom = -(short)(1 * 3.27);
+                        short zoom = -(short)(100 * 3.27);
                         // A press sends the zoom step, and the release (state false) sends 0 to
                         // stop.
                         NetworkHelper.SendBinaryCommand(5, 1, (!state) ? (short)0 : zoom, 0, 0);
