@@ -310,13 +310,13 @@ namespace TalroLix.CameraControl
                                 {
                                     try
                                     {
-                                        // This parse uses the current culture, not Status.nfi. The
+                                        // This parse uses Status.nfi, not the current culture. The
                                         // slider coerces the value into its Minimum..Maximum
                                         // range, but the text box shows the parsed value
                                         // unclamped, as F3 (e.g. "2" becomes "2.000").
-                                        var zoom = Convert.ToDouble(value);
+                                        var zoom = Convert.ToDouble(value, Status.nfi);
                                         lp_zoom_slider.Value = zoom;
-                                        lp_zoom.Text = zoom.ToString("F3");
+                                        lp_zoom.Text = zoom.ToString("F3", Status.nfi);
                                     }
                                     catch { }
                                     break;
@@ -326,9 +326,9 @@ namespace TalroLix.CameraControl
                                 {
                                     try
                                     {
-                                        var pan = Convert.ToDouble(value);
+                                        var pan = Convert.ToDouble(value, Status.nfi);
                                         lp_pan_slider.Value = pan;
-                                        lp_pan.Text = pan.ToString("F3");
+                                        lp_pan.Text = pan.ToString("F3", Status.nfi);
                                     }
                                     catch { }
                                     break;
@@ -338,9 +338,9 @@ namespace TalroLix.CameraControl
                                 {
                                     try
                                     {
-                                        var tilt = Convert.ToDouble(value);
+                                        var tilt = Convert.ToDouble(value, Status.nfi);
                                         lp_tilt_slider.Value = tilt;
-                                        lp_tilt.Text = tilt.ToString("F3");
+                                        lp_tilt.Text = tilt.ToString("F3", Status.nfi);
                                     }
                                     catch { }
                                     break;
@@ -350,9 +350,9 @@ namespace TalroLix.CameraControl
                                 {
                                     try
                                     {
-                                        var roll = Convert.ToDouble(value);
+                                        var roll = Convert.ToDouble(value, Status.nfi);
                                         lp_roll_slider.Value = roll;
-                                        lp_roll.Text = roll.ToString("F3");
+                                        lp_roll.Text = roll.ToString("F3", Status.nfi);
                                     }
                                     catch { }
                                     break;
@@ -450,7 +450,7 @@ namespace TalroLix.CameraControl
                     {
                         // The items come from a string array, so SelectedValue is the format
                         // string itself. The custom text is escaped; the format is not.
-                        var format = stream_format_field.SelectedValue.ToString();
+                        var format = stream_format_field.SelectedValue?.ToString() ?? "";
                         var custommode = custom_mode_value.Text;
 
                         var cmd = "!{\"cmd\":\"view\",\"param\":\"mode-test\",\"value\":\"" + format + "\",\"value2\":\"" + Escape(custommode) + "\"}";
