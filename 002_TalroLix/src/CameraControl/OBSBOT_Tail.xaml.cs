@@ -128,6 +128,7 @@ namespace TalroLix.CameraControl
             UI_locked = false;
 
             player.Cursor = Cursors.SizeAll;
+            this.joystickTimer?.Start();
         }
 
         private void UserControl_Unloaded(object sender, RoutedEventArgs e)
@@ -779,6 +780,10 @@ namespace TalroLix.CameraControl
                 this.focusTimer.Stop();
                 this.focusTimer.Tick -= FocusTimer_Tick;
                 this.focusTimer = null;
+            }
+            if (this.joystickTimer != null)
+            {
+                this.joystickTimer.Stop();
             }
 
             Joystick.onTriggerChanged -= Joystick_onTriggerChanged;
