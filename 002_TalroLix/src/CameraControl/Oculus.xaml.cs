@@ -419,13 +419,13 @@ namespace TalroLix.CameraControl
 
         public void onMouseDownUniversal(int X, int Y, uint button)
         {
-            // Any click on the viewer closes an open settings window and resets the drag origin.
+            // Any click on the viewer closes an open settings window and sets the drag origin to the press point.
             if (this.settingsWindow != null)
             {
                 this.ToggleSettingsWindow();
             }
-            startX = 0;
-            startY = 0;
+            startX = X;
+            startY = Y;
         }
 
         public void onMouseUpUniversal(int X, int Y, uint button)
