@@ -317,6 +317,7 @@ namespace TalroLix.CameraControl
         {
             if (X > Status.overlay.Width - ControlBlockRight.ActualWidth)
             {
+                StopDragIfActive();
                 startX = 0;
                 startY = 0;
                 return;
@@ -391,18 +392,29 @@ namespace TalroLix.CameraControl
         {
             if (X > Status.overlay.Width - ControlBlockRight.ActualWidth)
             {
+                StopDragIfActive();
                 startX = 0;
                 startY = 0;
                 return;
             }
 
             // Releasing always sends a zero speed so the camera stops. A release over the info
-            // panel returns first and sends no stop.
+            // panel sends a stop only if a drag was active.
             startX = 0; startY = 0;
             NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
         }
 
         short prev_value1, prev_value2;
+
+        private void StopDragIfActive()
+        {
+            if ((startX != 0) && (startY != 0))
+            {
+                prev_value1 = 0;
+                prev_value2 = 0;
+                NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
+            }
+        }
 
         public void onMouseWheelUniversal(int Rotation)
         {
