@@ -135,7 +135,7 @@ namespace TalroLix.CameraControl
             if (data[1] == 0) //Telemetry bank 1
             {
                 camera_active = (data[2] == 1);
-                byte rec_state = data[4];
+                byte rec_state = data.Length > 4 ? data[4] : (byte)0;
                 // The record state is taken from the overlay status, not from byte 4 of the
                 // packet.
                 recordActive = Status.overlay.onboardRecordingState.Active;
@@ -275,13 +275,19 @@ namespace TalroLix.CameraControl
 
         /// <summary>
         /// Drag-to-pan. The speed is proportional to the distance from the press point, so holding
-        /// still away from the start keeps the camera moving. Nothing happens over the right
-        /// control strip.
+        /// still away from the start keeps the camera moving. Over the right control strip an
+        /// active drag is ended and the camera is stopped.
         /// </summary>
         public void onMouseMoveUniversal(int X, int Y, uint button)
         {
             if (X > Status.overlay.Width - ControlBlockRight.ActualWidth)
             {
+                if (startX != 0 || startY != 0)
+                {
+                    prev_value1 = 0;
+                    prev_value2 = 0;
+                    NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
+                }
                 startX = 0;
                 startY = 0;
                 return;
@@ -360,7 +366,7 @@ namespace TalroLix.CameraControl
 
         /// <summary>
         /// Release ends the drag and sends zero pan and tilt to stop motion. A release over the
-        /// right strip only resets the start point and does not send the stop.
+        /// right strip also resets the start point and sends the stop.
         /// </summary>
         public void onMouseUpUniversal(int X, int Y, uint button)
         {
@@ -368,6 +374,7 @@ namespace TalroLix.CameraControl
             {
                 startX = 0;
                 startY = 0;
+                NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
                 return;
             }
 
