@@ -317,6 +317,12 @@ namespace TalroLix.CameraControl
         {
             if (X > Status.overlay.Width - ControlBlockRight.ActualWidth)
             {
+                if (startX != 0 && startY != 0)
+                {
+                    prev_value1 = 0;
+                    prev_value2 = 0;
+                    NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
+                }
                 startX = 0;
                 startY = 0;
                 return;
