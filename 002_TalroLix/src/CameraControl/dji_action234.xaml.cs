@@ -655,6 +655,8 @@ namespace TalroLix.CameraControl
             // drag anchor, so the gimbal stops following the pointer.
             if (X > Status.overlay.Width - ControlBlockRight.ActualWidth)
             {
+                if (this.startX != 0 || this.startY != 0)
+                    NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
                 this.startX = 0;
                 this.startY = 0;
                 return;
@@ -722,13 +724,15 @@ namespace TalroLix.CameraControl
         {
             if (X > Status.overlay.Width - ControlBlockRight.ActualWidth)
             {
+                if (this.startX != 0 || this.startY != 0)
+                    NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
                 this.startX = 0;
                 this.startY = 0;
                 return;
             }
 
             // Releasing the button ends the drag and sends zero pan and tilt so the gimbal stops.
-            // A release over the right-hand block returns early and sends no stop, even if a drag
+            // A release over the right-hand block returns early and sends a stop only if a drag
             // was active.
             this.startX = 0;
             this.startY = 0;
