@@ -406,6 +406,9 @@ namespace TalroLix.CameraControl
         {
             if (X > Status.overlay.Width - ControlBlockRight.ActualWidth)
             {
+                if (this.startX != 0 && this.startY != 0)
+                    NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
+
                 this.startX = 0;
                 this.startY = 0;
 
@@ -493,12 +496,15 @@ namespace TalroLix.CameraControl
 
         /// <summary>
         /// Releasing the mouse outside the right panel sends an all-zero move command; releasing
-        /// over the panel only resets the origin and sends no stop.
+        /// over the panel resets the origin and sends the stop only if a drag was active.
         /// </summary>
         public void onMouseUpUniversal(int X, int Y, uint button)
         {
             if (X > Status.overlay.Width - ControlBlockRight.ActualWidth)
             {
+                if (this.startX != 0 && this.startY != 0)
+                    NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
+
                 this.startX = 0;
                 this.startY = 0;
 
