@@ -256,11 +256,6 @@ namespace TalroLix.CameraControl
 
                     // The shot download subscribes its own handlers. Each finish or failure
                     // handler removes all of them, including the preview one.
-                    FileTransfer.onDownloadProgress += FileTransfer_onDownloadProgress;
-                    FileTransfer.onDownloadFinished += FileTransfer_onDownloadFinished;
-                    FileTransfer.onDownloadFailed += FileTransfer_onDownloadFailed;
-
-
                     try
                     {
                         String pic_dir_path = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "CosmoViewer");
@@ -281,6 +276,12 @@ namespace TalroLix.CameraControl
                         }
                         else
                         {
+                            FileTransfer.onDownloadProgress -= FileTransfer_onDownloadProgress;
+                            FileTransfer.onDownloadFinished -= FileTransfer_onDownloadFinished;
+                            FileTransfer.onDownloadFailed -= FileTransfer_onDownloadFailed;
+                            FileTransfer.onDownloadProgress += FileTransfer_onDownloadProgress;
+                            FileTransfer.onDownloadFinished += FileTransfer_onDownloadFinished;
+                            FileTransfer.onDownloadFailed += FileTransfer_onDownloadFailed;
                             Status.overlay.ShowQuickMessage("File " + this.shot_filename_value.Text + " download started");
                             FileTransfer.Download(this.shot_filename_value.Text, pic_dir_path);
                         }
@@ -339,17 +340,31 @@ namespace TalroLix.CameraControl
             Application.Current.Dispatcher.BeginInvoke(new ThreadStart(delegate ()
             {
                 BitmapImage bmp = new BitmapImage();
-                FileStream stream = File.OpenRead(fullname);
+                FileStream stream = null;
+                try
+                {
+                    stream = File.OpenRead(fullname);
 
-                bmp.BeginInit();
-                // OnLoad reads the entire image during EndInit, so the stream can be closed right
-                // after without blanking the bitmap.
-                bmp.CacheOption = BitmapCacheOption.OnLoad;
-                bmp.StreamSource = stream;
-                bmp.EndInit();
-                stream.Close();
-                stream.Dispose();
-                stream = null;
+                    bmp.BeginInit();
+                    // OnLoad reads the entire image during EndInit, so the stream can be closed right
+                    // after without blanking the bitmap.
+                    bmp.CacheOption = BitmapCacheOption.OnLoad;
+                    bmp.StreamSource = stream;
+                    bmp.EndInit();
+                }
+                catch
+                {
+                    return;
+                }
+                finally
+                {
+                    if (stream != null)
+                    {
+                        stream.Close();
+                        stream.Dispose();
+                        stream = null;
+                    }
+                }
 
                 this.preview_image.Source = bmp;
                 this.preview_image_block.Visibility = Visibility.Visible;
@@ -533,9 +548,16 @@ namespace TalroLix.CameraControl
         public void onMouseMoveUniversal(int X, int Y, uint button)
         {
             // Pointer positions over the right-hand info panel cancel the drag instead of
-            // steering, so clicks on the preview do not move the camera.
+            // steering, so clicks on the preview do not move the camera. A drag in progress is
+            // stopped first.
             if (X > (Status.overlay.Width - ControlBlockRight.ActualWidth))
             {
+                if (startX != 0 && startY != 0)
+                {
+                    prev_value1 = 0;
+                    prev_value2 = 0;
+                    NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
+                }
                 startX = 0;
                 startY = 0;
                 return;
