@@ -134,7 +134,7 @@ namespace TalroLix
         public static string makeTimeMinSec(int value)
         {
             uint m = (uint)((value % 3600) / 60);
-            uint s = (uint)(value - m * 60);
+            uint s = (uint)(value % 60);
 
             string m_str = (m >= 10) ? m.ToString() : "0" + m.ToString();
             string s_str = (s >= 10) ? s.ToString() : "0" + s.ToString();
@@ -167,6 +167,7 @@ namespace TalroLix
                 ms.Position = 0;
                 result = new BitmapImage();
                 result.BeginInit();
+                result.CacheOption = BitmapCacheOption.OnLoad;
                 result.StreamSource = ms;
                 result.EndInit();
             }
