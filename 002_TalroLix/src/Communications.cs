@@ -46,9 +46,11 @@ public class UDPClient
         udpClient.Client.IOControl((IOControlCode)SIO_UDP_CONNRESET, new byte[4], null);
         this.port = GetLocalPort();
 
-        // The thread is created only once. A later Init reuses it, and it reads whichever socket
-        // udpClient then holds.
-        if (childThread == null)
+        // The thread is created once per Init after Close. A later Init without Close reuses it,
+        // and it reads whichever socket udpClient then holds.
+        if (childThread != null && threadDone) childThread.Join();
+        threadDone = false;
+        if (childThread == null || !childThread.IsAlive)
         {
             childThread = new Thread(ThreadLoop);
             childThread.Priority = ThreadPriority.Normal;
