@@ -93,9 +93,10 @@ namespace TalroLix
             {
                 if(PreviewImageMS == null)
                 {
-                    // A null file name makes the URI end in the folder path, so the image has no
-                    // file to load for unlisted types.
-                    return new BitmapImage(new Uri("pack://application:,,,/Resources/cams/" + GetImageFilename(AppType)));
+                    // Unlisted types have no bundled file, so no image is returned for them.
+                    string filename = GetImageFilename(AppType);
+                    if (filename == null) return null;
+                    return new BitmapImage(new Uri("pack://application:,,,/Resources/cams/" + filename));
                 }
 
                 // Decoding rewinds the shared stream, so it must not be read by other code while
