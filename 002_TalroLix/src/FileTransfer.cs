@@ -174,11 +174,36 @@ namespace TalroLix
             // under the target directory.
             string filename_only = System.IO.Path.GetFileName(filename);
 
-            var fileStream = new FileStream(System.IO.Path.Combine(path, filename_only), FileMode.Create, FileAccess.Write);
-            fileStream.Seek(0, SeekOrigin.Begin);
-            fileContent.WriteTo(fileStream);
+            FileStream? fileStream = null;
+            try
+            {
+                fileStream = new FileStream(System.IO.Path.Combine(path, filename_only), FileMode.Create, FileAccess.Write);
+                fileStream.Seek(0, SeekOrigin.Begin);
+                fileContent.WriteTo(fileStream);
 
-            fileStream.Close();
+                fileStream.Close();
+            }
+            catch
+            {
+                fileStream?.Dispose();
+                fileContent?.Dispose();
+                fileContent = null;
+
+                percentage = 0;
+                prev_percentage = 0;
+                last_request_timestamp = 0;
+                bytes_downloaded = 0;
+                filename = "";
+                active = false;
+
+                try
+                {
+                    onDownloadFailed?.Invoke();
+                }
+                catch { }
+
+                return;
+            }
             fileStream.Dispose();
             fileStream = null;
             fileContent?.Dispose();
