@@ -55,6 +55,16 @@ namespace TalroLix
         {
 			Log.Show("Custom Joystick Enabled");
 
+            if (serialReader != null)
+            {
+                serialReader.onReceive -= SerialReader_onReceive;
+                serialReader.onError -= SerialReader_onError;
+                serialReader.onClose -= SerialReader_onClose;
+                serialReader.Close();
+            }
+            active = false;
+            rx_timestamp = 0;
+
             serialReader = new SerialReader();
 			serialReader.onReceive += SerialReader_onReceive;
 			serialReader.onError += SerialReader_onError;
