@@ -313,13 +313,14 @@ namespace TalroLix
                 {
                     int pov = state.PointOfViewControllers[0];
                     Log.Show("POV " + pov.ToString());
-                    // Diagonal angles such as 4500 hit no case, so the slot keeps whatever value
-                    // it held after the last read.
+                    // Diagonal angles such as 4500 take the horizontal part of the direction; 36000
+                    // and above, which some drivers report for a centred hat, read as centred.
                     try { switch (state.PointOfViewControllers[0])
                         {
                             case -1: JoystickHelper.joystickValues.axis[ch] = 0; break;
                             case 9000: JoystickHelper.joystickValues.axis[ch] = (short)(32767); break;
                             case 27000: JoystickHelper.joystickValues.axis[ch] = (short)(-32767); break;
+                            default: JoystickHelper.joystickValues.axis[ch] = (short)((pov > 0 && pov < 18000) ? 32767 : ((pov > 18000 && pov < 36000) ? -32767 : 0)); break;
                         }
                     } catch { JoystickHelper.joystickValues.axis[ch] = 0; }
                     ch++;
@@ -336,6 +337,10 @@ namespace TalroLix
                             case -1: JoystickHelper.joystickValues.axis[ch] = 0; break;
                             case 0: JoystickHelper.joystickValues.axis[ch] = (short)(32767); break;
                             case 18000: JoystickHelper.joystickValues.axis[ch] = (short)(-32767); break;
+                            default:
+                                int povUd = state.PointOfViewControllers[0];
+                                JoystickHelper.joystickValues.axis[ch] = (short)((povUd < 9000 || (povUd > 27000 && povUd < 36000)) ? 32767 : ((povUd > 9000 && povUd < 27000) ? -32767 : 0));
+                                break;
                         }
                     }
                     catch { JoystickHelper.joystickValues.axis[ch] = 0; }
