@@ -14,6 +14,7 @@ namespace TalroLix
         private static Process process2 = null;
 
         private static System.Timers.Timer timer;
+        private static readonly object tick_lock = new object();
         private static bool show_donations_page = true;
         public static string output_text = "";
 
@@ -48,6 +49,10 @@ namespace TalroLix
         /// </summary>
         private static void timer_Tick(object sender, EventArgs e)
         {
+            if (!System.Threading.Monitor.TryEnter(tick_lock))
+                return;
+            try
+            {
             if (prev_localConnectionType != Status.localConnectionType)
             {
                 prev_localConnectionType = Status.localConnectionType;
@@ -143,11 +148,6 @@ namespace TalroLix
 
                         process.BeginOutputReadLine();
                         process.BeginErrorReadLine();
-
-                        // Blocks this timer callback until the helper exits. Because
-                        // System.Timers.Timer keeps firing, later ticks run concurrently on other
-                        // threads.
-                        process.WaitForExit();
                     }
                     catch (Exception ex)
                     {
@@ -206,6 +206,11 @@ namespace TalroLix
                     prev_localConnectionType = Types.LocalServerType.None;
                     process2 = null;
                 }
+            }
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(tick_lock);
             }
         }
 
