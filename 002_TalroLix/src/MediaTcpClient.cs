@@ -125,8 +125,13 @@ namespace TalroLix
                         onReceive(rcv_buf, len);
                     }
                 }
-                catch
+                catch (Exception e)
                 {
+                    SocketException se = e.InnerException as SocketException;
+                    if (se == null || se.SocketErrorCode != SocketError.TimedOut)
+                    {
+                        break;
+                    }
                 }
             }
             try
