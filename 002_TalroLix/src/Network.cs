@@ -193,7 +193,7 @@ namespace TalroLix
                         int port = d.Port;
                         // Removed before the event fires, so handlers already see the list without
                         // the device.
-                        devices.Remove(d);
+                        lock (devices) devices.Remove(d);
                         if (onDeviceRemoved != null) onDeviceRemoved(host, port);
                         break;
                     }
@@ -434,6 +434,7 @@ namespace TalroLix
                 {
                     // Search devices
                     bool found = false;
+                    lock (devices)
                     foreach (var d in devices)
                     {
                         if (d.Host == host && d.Port == port)
@@ -558,7 +559,7 @@ namespace TalroLix
 
                         if (app_found == true)
                         {
-                            devices.Add(dev);
+                            lock (devices) devices.Add(dev);
                             if (onDeviceAdded != null) onDeviceAdded(host, port);
                         }
                     }
@@ -573,6 +574,7 @@ namespace TalroLix
                 if (mdata[0] == 0x0A && mdata.Length >= 3)
                 { //  DATA_REQ_PREVIEW
                     UInt16 sz = (UInt16)(mdata[1] + (mdata[2] << 8));
+                    lock (devices)
                     foreach (var d in devices)
                     {
                         if ((int)sz > mdata.Length - 3) break;
