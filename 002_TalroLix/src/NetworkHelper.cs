@@ -281,9 +281,9 @@ namespace TalroLix
                 SendAlive(0);
             }
 
-            // This runs even when currentDevice is null, and in that case reading its Host would
-            // throw inside the timer callback.
-            if(Status.usetcp)
+            // This is skipped while no device is selected, because the device's Host and Port are
+            // needed to connect.
+            if(Status.usetcp && currentDevice!=null)
             {
                 // Each stream uses its own port offset from the device's base port: video on Port,
                 // audio on Port+1, second camera on Port+2. Reconnection is retried every second
@@ -381,8 +381,8 @@ namespace TalroLix
             buf[0] = (byte)PacketParser.PacketPayloadType.PACKET_CLIENT_ALIVE;
             buf[1] = tele;
 
-            // currentDevice must not be null here. ConnCheckTimer keeps firing after
-            // DisconnectDevice clears the device, because nothing in this class stops it.
+            // currentDevice must not be null here. DisconnectDevice stops ConnCheckTimer before
+            // it clears the device.
             network.Send(buf, buf.Length, currentDevice.Host, currentDevice.Port);
         }
 
@@ -407,7 +407,7 @@ namespace TalroLix
                 }
 
                 Status.overlay.UpdateDeviceList(network.GetDeviceList());
-                if (!currentDevice.Connected)
+                if (currentDevice == null || !currentDevice.Connected)
                 {
                     Status.overlay.ShowQuickMessage("Device lost " + host + ":" + port);
                 }
@@ -437,6 +437,7 @@ namespace TalroLix
             if (!currentDevice.Connected)
             {
                 currentDevice.Connected = true;
+                connCheckTimer?.Stop();
                 player.SetStubState(PlayerWindow.StubState.PlayVideo2);
                 Status.overlay.ShowQuickMessage("Device " + currentDevice?.Addr + " connected");
                 player.ShowVideoWindow(true);
@@ -763,6 +764,7 @@ namespace TalroLix
         public static void DisconnectDevice(bool manual)
         {
             if (manual) _autoconnect = false;
+            connCheckTimer?.Stop();
 
             if (currentDevice != null)
             {
