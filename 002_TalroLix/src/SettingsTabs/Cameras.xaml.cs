@@ -14,11 +14,24 @@ namespace TalroLix.SettingsTabs
     private bool loaded = false;
 
     private static System.Timers.Timer timer;
+    private System.Timers.Timer ownTimer;
 
     public Cameras(AppSettings owner)
     {
       this.owner = owner;
       this.InitializeComponent();
+      this.Unloaded += Cameras_Unloaded;
+    }
+
+    private void Cameras_Unloaded(object sender, RoutedEventArgs e)
+    {
+      loaded = false;
+      if (timer != null && timer == ownTimer)
+      {
+        timer.Stop();
+        timer.Dispose();
+        timer = null;
+      }
     }
 
     private void Grid_Loaded(object sender, RoutedEventArgs e)
@@ -28,9 +41,15 @@ namespace TalroLix.SettingsTabs
 
       loaded = true;
 
-      // The timer is static, so a second Cameras instance replaces the reference while the first
-      // timer keeps ticking. The loaded flag only stops repeat starts within one instance.
+      // The timer is static, so a second Cameras instance stops the first timer before replacing
+      // the reference. The loaded flag only stops repeat starts within one instance.
+      if (timer != null)
+      {
+        timer.Stop();
+        timer.Dispose();
+      }
       timer = new System.Timers.Timer(1000);
+      ownTimer = timer;
       timer.Elapsed += new ElapsedEventHandler(timer_Tick);
       timer.Start();
     }
