@@ -731,7 +731,7 @@ namespace TalroLix.SettingsTabs
 				if (MessageBox.Show(mess, "Are you sure?", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
 				{
 					this.handleSelectionTriggers = false;
-					comboBox.SelectedItem = e.RemovedItems[0];
+					comboBox.SelectedItem = e.RemovedItems.Count > 0 ? e.RemovedItems[0] : null;
 					return;
 				}
 				else
