@@ -357,10 +357,10 @@ namespace TalroLix.SettingsTabs
                     }
                     try
                     {
-                        // Here the split is on the first space of the whole text, so a base
-                        // directory containing a space cuts the executable path short, unlike the
-                        // raw and MPEG-TS branches.
-                        int space_position = rtp_example_string.Text.IndexOf(' ');
+                        // Here the split is on the first space after the last backslash, so the
+                        // executable path may contain spaces; the forward slash in the caps
+                        // argument is not treated as a separator.
+                        int space_position = rtp_example_string.Text.IndexOf(' ', rtp_example_string.Text.LastIndexOf('\\') + 1);
                         string file_only = rtp_example_string.Text.Substring(0, space_position);
                         string args = rtp_example_string.Text.Substring(space_position);
                         string dir = Path.GetDirectoryName(file_only);
