@@ -388,7 +388,14 @@ namespace TalroLix.SettingsTabs
                     if (!string.IsNullOrEmpty(local_rec_dir.Text))
                     {
                         // Passing a folder path to the shell opens it in Explorer.
-                        System.Diagnostics.Process.Start(local_rec_dir.Text);
+                        try
+                        {
+                            System.Diagnostics.Process.Start(local_rec_dir.Text);
+                        }
+                        catch
+                        {
+                            MessageBox.Show("Directory " + local_rec_dir.Text + " doesn't exists", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                        }
                     }
                     break;
             }
