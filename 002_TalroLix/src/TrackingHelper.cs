@@ -373,9 +373,16 @@ namespace TalroLix
         {
             if (trackingProcess != null)
             {
-                if (!trackingProcess.HasExited)
+                try
                 {
-                    return true;
+                    if (!trackingProcess.HasExited)
+                    {
+                        return true;
+                    }
+                }
+                catch (InvalidOperationException)
+                {
+                    return false;
                 }
             }
 
