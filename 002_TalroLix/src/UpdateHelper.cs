@@ -107,7 +107,7 @@ namespace TalroLix
         {
             var newFilename = GetLocalTempFilename(localFilename);
             updateResults.currentFile = Path.GetFileName(localFilename);
-            updateResults.currentFullFilename = localFilename;
+            updateResults.currentFullFilename = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, localFilename);
             updateResults.currentTempFile = newFilename;
             updateResults.percentage = 0;
 
@@ -162,21 +162,32 @@ namespace TalroLix
                 }
                 catch { }
 
-                // delete backup
-                try
-                {
-                    File.Delete(current_bak_file);
-                }
-                catch { }                
-                                
                 // move downloaded file
                 try
                 {
                     File.Move(updateResults.currentTempFile, updateResults.currentFullFilename);
                     Log.Show("File moved from " + updateResults.currentTempFile + " to " + updateResults.currentFullFilename);
                     updateResults.downloadedFilesCount++;
+
+                    // delete backup
+                    try
+                    {
+                        File.Delete(current_bak_file);
+                    }
+                    catch { }
                 }
-                catch { }
+                catch
+                {
+                    // restore backup
+                    try
+                    {
+                        if (!File.Exists(updateResults.currentFullFilename) && File.Exists(current_bak_file))
+                        {
+                            File.Move(current_bak_file, updateResults.currentFullFilename);
+                        }
+                    }
+                    catch { }
+                }
             }
             else
             {
