@@ -516,9 +516,9 @@ namespace TalroLix
                         {
                             element.SetState(Gst.State.Null);
 
-                            element.Unref();
-                            element.SyncStateWithParent();
                             element.Ref();
+                            element.SyncStateWithParent();
+                            element.Unref();
                             element.AbortState();
 
                             element.Unparent();
