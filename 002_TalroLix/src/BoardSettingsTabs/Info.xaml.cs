@@ -315,8 +315,9 @@ namespace TalroLix.BoardSettingsTabs
         private void ShowImage(int type)
         {
             // Relative pack URI built from the file name that Device.GetImageFilename returns for
-            // the type.
-            camera_image.Source = new BitmapImage(new Uri("../Resources/cams/" + Device.GetImageFilename(type), UriKind.Relative));
+            // the type; types without a bundled file show no picture.
+            string filename = Device.GetImageFilename(type);
+            camera_image.Source = filename == null ? null : new BitmapImage(new Uri("../Resources/cams/" + filename, UriKind.Relative));
         }
 
         private static string JsonEscape(string value)
