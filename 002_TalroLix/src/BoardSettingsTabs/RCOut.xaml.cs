@@ -136,7 +136,7 @@ namespace TalroLix.BoardSettingsTabs
 				crsf_dev_list.Items.Clear();
 				// The empty first entry lets the user pick no CRSF device.
 				crsf_dev_list.Items.Add("");
-				var items = config.uarts.Split(',');
+				var items = config.uarts?.Split(',') ?? new string[0];
 				for (int i = 0; i < items.Length; i++)
 				{
 					// The board lists bare device names; the full path is what crsf_dev is matched
