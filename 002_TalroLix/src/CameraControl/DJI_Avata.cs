@@ -1717,8 +1717,8 @@ namespace TalroLix.CameraControl
         }
 
         /// <summary>
-        /// Releasing the button ends the drag and sends zero speeds. A release over the right
-        /// control block only clears the origin, with no stop command.
+        /// Releasing the button ends the drag and sends zero speeds, also over the right control
+        /// block.
         /// </summary>
         public void onMouseUpUniversal(int X, int Y, uint button)
         {
@@ -1726,6 +1726,7 @@ namespace TalroLix.CameraControl
             {
                 startX = 0;
                 startY = 0;
+                NetworkHelper.SendBinaryCommand((byte)5, (byte)0, 0, 0, 0);
                 return;
             }
             startX = 0;

@@ -1888,6 +1888,7 @@ namespace TalroLix.CameraControl
             {
                 this.startX = 0;
                 this.startY = 0;
+                NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
                 return;
             }
 

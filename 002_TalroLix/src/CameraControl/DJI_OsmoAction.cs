@@ -674,13 +674,13 @@ namespace TalroLix.CameraControl
                     {
                         startX = 0;
                         startY = 0;
+                        NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
                         return;
                     }
                     startX = 0;
                     startY = 0;
-                    // Release sends zero pan, tilt and zoom, so the gimbal stops. This is skipped
-                    // when the button is released over the right panel; there only the anchor is
-                    // cleared.
+                    // Release sends zero pan, tilt and zoom, so the gimbal stops, also over the
+                    // right panel.
                     NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
                     break;
             } // switch mouseMoveType

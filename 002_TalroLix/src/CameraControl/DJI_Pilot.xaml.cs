@@ -1136,12 +1136,13 @@ namespace TalroLix.CameraControl
 			{
 				startX = 0;
 				startY = 0;
+				NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
 				return;
 			}
 
 			startX = 0;
 			startY = 0;
-			// Releasing the mouse outside the panel always sends zero speeds to stop the gimbal.
+			// Releasing the mouse always sends zero speeds to stop the gimbal.
 			NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
 		}
 

@@ -1446,6 +1446,7 @@ namespace TalroLix.CameraControl
                     {
                         startX = 0;
                         startY = 0;
+                        NetworkHelper.SendBinaryCommand(0x05, 0x00, 0, 0, 0);
                     }
                     else
                     {

@@ -1120,6 +1120,7 @@ public partial class DJI_PocketOsmo : UserControl, CameraControlInterface
                 {
                     startX = 0;
                     startY = 0;
+                    NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0); // stop
                     return;
                 }
                 startX = 0; startY = 0;

@@ -676,6 +676,7 @@ namespace TalroLix.CameraControl
                     {
                         startX = 0;
                         startY = 0;
+                        NetworkHelper.SendBinaryCommand(5, 0, (short)0, (short)0, (short)0);
                         break;
                     }
 

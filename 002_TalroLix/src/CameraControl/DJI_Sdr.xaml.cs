@@ -1445,6 +1445,7 @@ namespace TalroLix.CameraControl
 					{
 						startX = 0;
 						startY = 0;
+						NetworkHelper.SendBinaryCommand(5, 0, 0, 0);
 						return;
 					}
 

@@ -581,10 +581,10 @@ namespace TalroLix.CameraControl
             {
                 startX = 0;
                 startY = 0;
+                NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
                 return;
             }
-            // All zeros stops the movement that the drag was driving. Releasing over the right
-            // block skips this stop.
+            // All zeros stops the movement that the drag was driving.
             startX = 0;
             startY = 0;
             NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);

@@ -438,6 +438,7 @@ namespace TalroLix.CameraControl
 			{
 				startX = 0.0;
 				startY = 0.0;
+				NetworkHelper.SendBinaryCommand(JetsonCamera.PACKTYPE_MOUSEMOVE, 0, 0, 0, 0);
 				return;
 			}
 

@@ -980,6 +980,7 @@ namespace TalroLix.CameraControl
             {
                 startX = 0;
                 startY = 0;
+                NetworkHelper.SendBinaryCommand((byte)CameraBinaryProtocol.CAMERA_COMMANDS.MOVE, (byte)CameraBinaryProtocol.CAMERA_MOVE.MOVE, 0, 0);
             }
             else
             {

@@ -434,13 +434,14 @@ namespace TalroLix.CameraControl
             {
                 this.startX = 0;
                 this.startY = 0;
+                NetworkHelper.SendBinaryCommand(5, (byte)0x00, 0, 0, 0);
                 return;
             }
 
             startX = 0;
             startY = 0;
 
-            // Releasing outside the right panel sends zero on both axes, which stops panning.
+            // Releasing sends zero on both axes, which stops panning.
             NetworkHelper.SendBinaryCommand(5, (byte)0x00, 0, 0, 0);
         }
 
