@@ -691,9 +691,9 @@ namespace TalroLix.CameraControl
 
         public void onMouseWheelUniversal(int Rotation)
         {
-            // One wheel notch (120) maps to full zoom speed 32767. Larger rotations overflow the
-            // short cast.
-            short zoomSpeed = (short)((double)Rotation / 120.0 * 32767.0);
+            // One wheel notch (120) maps to full zoom speed 32767. Larger rotations are held at
+            // full speed.
+            short zoomSpeed = (short)Math.Max(-32767.0, Math.Min(32767.0, (double)Rotation / 120.0 * 32767.0));
 
             NetworkHelper.SendBinaryCommand(5, 0, 0, 0, zoomSpeed);
         }

@@ -742,8 +742,8 @@ namespace TalroLix.CameraControl
         public void onMouseWheelUniversal(int Rotation)
         {
             // One wheel notch of 120 maps to 32767, the Int16 maximum. Rotations beyond one notch
-            // in a single event overflow the cast.
-            Int16 value1 = (Int16)((Rotation / 120.0) * 32767);
+            // in a single event are held at full speed.
+            Int16 value1 = (Int16)Math.Max(-32767, Math.Min(32767, (Rotation / 120.0) * 32767));
             NetworkHelper.SendBinaryCommand(5, 0, 0, 0, value1);
         }
 
