@@ -579,7 +579,7 @@ namespace TalroLix.CameraControl
 							focus_block.Visibility = Visibility.Visible;
 							// The slider follows telemetry only while the mouse is not over it,
 							// for the same reason as the IR sliders.
-							if (Slider_locked != manual_focus_slider)
+							if (Slider_locked != manual_focus_slider && max_distance != 0)
 							{
 								manual_focus_value_field.Text = ("MF " + focus_percentage.ToString("F1", Status.nfi));
 								manual_focus_slider.Value = (focus_percentage);
