@@ -303,7 +303,8 @@ namespace TalroLix
             Enabled = true;
 
             // Polls the controller every 50 ms. Nothing is read until a device GUID has been
-            // chosen.
+            // chosen. An Enable while enabled replaces the earlier timer.
+            timer?.Dispose();
             timer = new System.Timers.Timer(50);
             timer.Elapsed += Timer_Elapsed;
             timer.Start();
