@@ -38,11 +38,24 @@ namespace TalroLix.SettingsTabs
         private Process mpegtsudp_exampler_proc;
         private Process rtp_exampler_proc;
         private static System.Timers.Timer timer;
+        private System.Timers.Timer ownTimer;
 
         public Restreaming(AppSettings owner)
         {
             this.owner = owner;
             InitializeComponent();
+            this.Unloaded += Restreaming_Unloaded;
+        }
+
+        private void Restreaming_Unloaded(object sender, RoutedEventArgs e)
+        {
+            loaded = false;
+            if (timer != null && timer == ownTimer)
+            {
+                timer.Stop();
+                timer.Dispose();
+                timer = null;
+            }
         }
 
         private void Grid_Loaded(object sender, RoutedEventArgs e)
@@ -51,10 +64,16 @@ namespace TalroLix.SettingsTabs
 
             loaded = true;
             
-            // The timer is static, so every Restreaming instance that loads replaces the reference
-            // while earlier timers keep running; the loaded flag only guards repeat Loaded events
-            // on this one instance.
+            // The timer is static, so a second Restreaming instance stops the first timer before
+            // replacing the reference; the loaded flag only guards repeat Loaded events on this one
+            // instance.
+            if (timer != null)
+            {
+                timer.Stop();
+                timer.Dispose();
+            }
             timer = new System.Timers.Timer(1000);
+            ownTimer = timer;
             timer.Elapsed += new ElapsedEventHandler(timer_Tick);
             timer.Start();
         }
