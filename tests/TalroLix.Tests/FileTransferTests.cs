@@ -75,5 +75,28 @@ namespace TalroLix.Tests
                 FileTransfer.onDownloadFailed -= onFailed;
             }
         }
+
+        [Fact]
+        public void AFileThatCannotBeWrittenEndsTheTransferAsFailed()
+        {
+            using var box = new Box();
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()); // never made
+            bool failed = false;
+            FileTransfer.MethodOnDownloadFailed onFailed = () => failed = true;
+            FileTransfer.onDownloadFailed += onFailed;
+            try
+            {
+                FileTransfer.Download("pic.jpg", dir);
+                Request(box);
+                FileTransfer.onReceive(Chunk(3, 0, "abc"));
+
+                Assert.True(failed);
+                Assert.True(box.Silent(800));
+            }
+            finally
+            {
+                FileTransfer.onDownloadFailed -= onFailed;
+            }
+        }
     }
 }
