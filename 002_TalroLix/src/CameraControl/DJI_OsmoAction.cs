@@ -674,13 +674,13 @@ namespace TalroLix.CameraControl
                     {
                         startX = 0;
                         startY = 0;
+                        NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
                         return;
                     }
                     startX = 0;
                     startY = 0;
-                    // Release sends zero pan, tilt and zoom, so the gimbal stops. This is skipped
-                    // when the button is released over the right panel; there only the anchor is
-                    // cleared.
+                    // Release sends zero pan, tilt and zoom, so the gimbal stops, also over the
+                    // right panel.
                     NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
                     break;
             } // switch mouseMoveType
@@ -688,8 +688,8 @@ namespace TalroLix.CameraControl
         public void onMouseWheelUniversal(int Rotation)
         {
             // One standard wheel notch (Rotation = 120) maps to 0x7FFF, the full positive zoom. A
-            // multi-notch delta such as 240 gives 65534, which does not fit a short.
-            short value = (short)((double)Rotation / (double)120 * 0x7FFF);
+            // multi-notch delta such as 240 gives 65534, which is held at full speed.
+            short value = (short)Math.Max(-0x7FFF, Math.Min(0x7FFF, (double)Rotation / (double)120 * 0x7FFF));
             NetworkHelper.SendBinaryCommand(5, 0, 0, 0, value);
         }
 

@@ -579,7 +579,7 @@ namespace TalroLix.CameraControl
 							focus_block.Visibility = Visibility.Visible;
 							// The slider follows telemetry only while the mouse is not over it,
 							// for the same reason as the IR sliders.
-							if (Slider_locked != manual_focus_slider)
+							if (Slider_locked != manual_focus_slider && max_distance != 0)
 							{
 								manual_focus_value_field.Text = ("MF " + focus_percentage.ToString("F1", Status.nfi));
 								manual_focus_slider.Value = (focus_percentage);
@@ -925,7 +925,7 @@ namespace TalroLix.CameraControl
 					if (Slider_locked == manual_focus_slider)
 					{
 						manual_focus_value_field.Text = ("MF " + val.ToString("F1", Status.nfi));
-						NetworkHelper.SendString("!{\"cmd\":\"focus\",\"param\":\"manual\",\"value\":\"" + val.ToString() + "\"}");
+						NetworkHelper.SendString("!{\"cmd\":\"focus\",\"param\":\"manual\",\"value\":\"" + val.ToString(nfi) + "\"}");
 					}
 					break;
 				case "ir_min_temp_slider":
@@ -1136,12 +1136,13 @@ namespace TalroLix.CameraControl
 			{
 				startX = 0;
 				startY = 0;
+				NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
 				return;
 			}
 
 			startX = 0;
 			startY = 0;
-			// Releasing the mouse outside the panel always sends zero speeds to stop the gimbal.
+			// Releasing the mouse always sends zero speeds to stop the gimbal.
 			NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
 		}
 

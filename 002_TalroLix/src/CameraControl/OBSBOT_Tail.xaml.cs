@@ -128,6 +128,7 @@ namespace TalroLix.CameraControl
             UI_locked = false;
 
             player.Cursor = Cursors.SizeAll;
+            this.joystickTimer?.Start();
         }
 
         private void UserControl_Unloaded(object sender, RoutedEventArgs e)
@@ -780,6 +781,10 @@ namespace TalroLix.CameraControl
                 this.focusTimer.Tick -= FocusTimer_Tick;
                 this.focusTimer = null;
             }
+            if (this.joystickTimer != null)
+            {
+                this.joystickTimer.Stop();
+            }
 
             Joystick.onTriggerChanged -= Joystick_onTriggerChanged;
         }
@@ -975,6 +980,7 @@ namespace TalroLix.CameraControl
             {
                 startX = 0;
                 startY = 0;
+                NetworkHelper.SendBinaryCommand((byte)CameraBinaryProtocol.CAMERA_COMMANDS.MOVE, (byte)CameraBinaryProtocol.CAMERA_MOVE.MOVE, 0, 0);
             }
             else
             {

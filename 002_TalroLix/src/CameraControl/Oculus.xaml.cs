@@ -419,13 +419,13 @@ namespace TalroLix.CameraControl
 
         public void onMouseDownUniversal(int X, int Y, uint button)
         {
-            // Any click on the viewer closes an open settings window and resets the drag origin.
+            // Any click on the viewer closes an open settings window and sets the drag origin to the press point.
             if (this.settingsWindow != null)
             {
                 this.ToggleSettingsWindow();
             }
-            startX = 0;
-            startY = 0;
+            startX = X;
+            startY = Y;
         }
 
         public void onMouseUpUniversal(int X, int Y, uint button)
@@ -434,13 +434,14 @@ namespace TalroLix.CameraControl
             {
                 this.startX = 0;
                 this.startY = 0;
+                NetworkHelper.SendBinaryCommand(5, (byte)0x00, 0, 0, 0);
                 return;
             }
 
             startX = 0;
             startY = 0;
 
-            // Releasing outside the right panel sends zero on both axes, which stops panning.
+            // Releasing sends zero on both axes, which stops panning.
             NetworkHelper.SendBinaryCommand(5, (byte)0x00, 0, 0, 0);
         }
 
