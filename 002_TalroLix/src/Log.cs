@@ -23,32 +23,32 @@ namespace TalroLix
             string second = now.Second.ToString().PadLeft(2, '0');
             string ms = now.Millisecond.ToString().PadLeft(3, '0');
             string date = string.Format("{0}.{1}.{2} {3}:{4}:{5}.{6}", day, month, year, hour, minute, second, ms);
-            string msgul = "";
+            string line = "";
 
             if (string.IsNullOrEmpty(msg))
             {
-                msgul = "\r\n\r\n";
+                line = "\r\n\r\n";
             }
             else
             {
-                msgul = date + ": " + msg + "\r\n";
+                line = date + ": " + msg + "\r\n";
             }
 
             try
             {
                 // Before the overlay exists, the call throws and lines are kept in init_messages
                 // instead.
-                Status.overlay.LogWindowAdd(msgul);
+                Status.overlay.LogWindowAdd(line);
             }
             catch
             {
-                init_messages += msgul;
+                init_messages += line;
             }
 
             try
             {
                 // Appends to log.txt in the app folder. Write failures are ignored.
-                File.AppendAllText(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Filename), msgul);
+                File.AppendAllText(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Filename), line);
             }
             catch { }
         }

@@ -58,7 +58,7 @@ namespace TalroLix
         {
             Log.Show("Voice alerts Init");
 
-            string asb = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)!;
+            string appDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)!;
 
             // One MediaPlayer per AlertType, indexed by the enum value. A file is opened at volume
             // 0, and Play sets the volume to 1.
@@ -66,35 +66,35 @@ namespace TalroLix
 
             voiceAlerts[(int)AlertType.DeviceConnected] = new MediaPlayer();
             voiceAlerts[(int)AlertType.DeviceConnected].Volume = 0;
-            voiceAlerts[(int)AlertType.DeviceConnected].Open(new Uri(asb + "/voice/device_connected.wav"));
+            voiceAlerts[(int)AlertType.DeviceConnected].Open(new Uri(appDir + "/voice/device_connected.wav"));
 
             voiceAlerts[(int)AlertType.DeviceDisconnected] = new MediaPlayer();
             voiceAlerts[(int)AlertType.DeviceDisconnected].Volume = 0;
-            voiceAlerts[(int)AlertType.DeviceDisconnected].Open(new Uri(asb + "/voice/device_disconnected.wav"));
+            voiceAlerts[(int)AlertType.DeviceDisconnected].Open(new Uri(appDir + "/voice/device_disconnected.wav"));
 
             voiceAlerts[(int)AlertType.CameraConnected] = new MediaPlayer();
             voiceAlerts[(int)AlertType.CameraConnected].Volume = 0;
-            voiceAlerts[(int)AlertType.CameraConnected].Open(new Uri(asb + "/voice/camera_connected.wav"));
+            voiceAlerts[(int)AlertType.CameraConnected].Open(new Uri(appDir + "/voice/camera_connected.wav"));
 
             voiceAlerts[(int)AlertType.CameraDisconnected] = new MediaPlayer();
             voiceAlerts[(int)AlertType.CameraDisconnected].Volume = 0;
-            voiceAlerts[(int)AlertType.CameraDisconnected].Open(new Uri(asb + "/voice/camera_disconnected.wav"));
+            voiceAlerts[(int)AlertType.CameraDisconnected].Open(new Uri(appDir + "/voice/camera_disconnected.wav"));
 
             voiceAlerts[(int)AlertType.ConnectionUnstable] = new MediaPlayer();
             voiceAlerts[(int)AlertType.ConnectionUnstable].Volume = 0;
-            voiceAlerts[(int)AlertType.ConnectionUnstable].Open(new Uri(asb + "/voice/unstable_connection.wav"));
+            voiceAlerts[(int)AlertType.ConnectionUnstable].Open(new Uri(appDir + "/voice/unstable_connection.wav"));
 
             voiceAlerts[(int)AlertType.PowerBad] = new MediaPlayer();
             voiceAlerts[(int)AlertType.PowerBad].Volume = 0;
-            voiceAlerts[(int)AlertType.PowerBad].Open(new Uri(asb + "/voice/bad_power.wav"));
+            voiceAlerts[(int)AlertType.PowerBad].Open(new Uri(appDir + "/voice/bad_power.wav"));
 
             voiceAlerts[(int)AlertType.PowerGood] = new MediaPlayer();
             voiceAlerts[(int)AlertType.PowerGood].Volume = 0;
-            voiceAlerts[(int)AlertType.PowerGood].Open(new Uri(asb + "/voice/power_good.wav"));
+            voiceAlerts[(int)AlertType.PowerGood].Open(new Uri(appDir + "/voice/power_good.wav"));
 
             voiceAlerts[(int)AlertType.TemperatureDanger] = new MediaPlayer();
             voiceAlerts[(int)AlertType.TemperatureDanger].Volume = 0;
-            voiceAlerts[(int)AlertType.TemperatureDanger].Open(new Uri(asb + "/voice/danger_temperature.wav"));
+            voiceAlerts[(int)AlertType.TemperatureDanger].Open(new Uri(appDir + "/voice/danger_temperature.wav"));
         }
 
         public static void Play(AlertType type)

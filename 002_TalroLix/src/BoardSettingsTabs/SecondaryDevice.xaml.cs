@@ -130,8 +130,8 @@ namespace TalroLix.BoardSettingsTabs
 
             // Queued on the dispatcher so the selection is applied after any pending list
             // population on the UI thread.
-            Application.Current.Dispatcher.BeginInvoke(new Threading.ThreadStart(mthred));
-            void mthred()
+            Application.Current.Dispatcher.BeginInvoke(new Threading.ThreadStart(SelectNewIndex));
+            void SelectNewIndex()
             {
                 try { app_type_listbox.SelectedIndex = new_index; } catch { }
             }

@@ -252,16 +252,16 @@ namespace TalroLix.CameraControl
                                 value_batterycurrent.Visibility = current > 0 ? Visibility.Visible : Visibility.Collapsed;
                                 break;
                             case "battery_level":
-                                UInt16 coa = 0;
+                                UInt16 level = 0;
                                 try
                                 {
-                                    coa = Convert.ToUInt16(v);
+                                    level = Convert.ToUInt16(v);
                                 }
                                 catch { }
                                 // An unparsable level stays 0 and therefore shows red too. Brush
                                 // checks against the shared Brushes instances avoid needless
                                 // reassignments.
-                                if (coa <= 15)
+                                if (level <= 15)
                                 {
                                     if (value_batterylevel.Foreground != Brushes.Red)
                                         value_batterylevel.Foreground = Brushes.Red;

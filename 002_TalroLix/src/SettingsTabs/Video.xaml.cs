@@ -166,14 +166,14 @@ namespace TalroLix.SettingsTabs
         /// </summary>
         private void combobox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            var cterl = (ComboBox)sender;
-            var value = Common.GetComboValue(cterl);
-            switch (cterl.Name)
+            var combo = (ComboBox)sender;
+            var value = Common.GetComboValue(combo);
+            switch (combo.Name)
             {
                 case "flip_method":
                     try
                     {
-                        MediaHelper.camera.SetFlipMethod(cterl.SelectedIndex);
+                        MediaHelper.camera.SetFlipMethod(combo.SelectedIndex);
                     }
                     catch { }
                     break;
@@ -268,14 +268,14 @@ namespace TalroLix.SettingsTabs
         private void Save()
         {
             save_status.Content = "";
-            int h264sddecoder = h264_hw_decoders_list.SelectedIndex;
+            int h264decoder = h264_hw_decoders_list.SelectedIndex;
             int h265decoder = h265_hw_decoders_list.SelectedIndex;
 
             // With no selection the index is -1; the lookup throws, and the previously stored
             // decoder name is kept.
             try
             {
-                Status.h264hardwareVideoDecoderName = Status.h264hardwareVideoDecodersList[h264sddecoder].Name;
+                Status.h264hardwareVideoDecoderName = Status.h264hardwareVideoDecodersList[h264decoder].Name;
             }
             catch { }
             try
