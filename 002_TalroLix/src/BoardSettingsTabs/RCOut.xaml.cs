@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using newtypes = Newtonsoft.Json;
+using Newtonsoft.Json;
 using Threading = System.Threading;
 using System.Net.NetworkInformation;
 
@@ -84,16 +84,16 @@ namespace TalroLix.BoardSettingsTabs
 
         private void NetworkHelper_hookText(string message)
         {
-            newtypes.JsonSerializerSettings jsonSerializerSettings;
+            JsonSerializerSettings jsonSerializerSettings;
             ConfigRcout config;
 
             try
             {
-                jsonSerializerSettings = new newtypes.JsonSerializerSettings();
+                jsonSerializerSettings = new JsonSerializerSettings();
                 // Messages of every kind arrive on this hook, so unknown keys are ignored rather
                 // than rejected.
-                jsonSerializerSettings.MissingMemberHandling = newtypes.MissingMemberHandling.Ignore;
-                config = newtypes.JsonConvert.DeserializeObject<ConfigRcout>(message, jsonSerializerSettings);
+                jsonSerializerSettings.MissingMemberHandling = MissingMemberHandling.Ignore;
+                config = JsonConvert.DeserializeObject<ConfigRcout>(message, jsonSerializerSettings);
             }
             catch (Exception)
             {
@@ -116,14 +116,14 @@ namespace TalroLix.BoardSettingsTabs
 
         public void ParseConfig(string json_string)
         {
-            newtypes.JsonSerializerSettings jsonSerializerSettings;
+            JsonSerializerSettings jsonSerializerSettings;
             ConfigRcout config;
 
             try
             {
-                jsonSerializerSettings = new newtypes.JsonSerializerSettings();
-                jsonSerializerSettings.MissingMemberHandling = newtypes.MissingMemberHandling.Ignore;
-                config = newtypes.JsonConvert.DeserializeObject<ConfigRcout>(json_string, jsonSerializerSettings);
+                jsonSerializerSettings = new JsonSerializerSettings();
+                jsonSerializerSettings.MissingMemberHandling = MissingMemberHandling.Ignore;
+                config = JsonConvert.DeserializeObject<ConfigRcout>(json_string, jsonSerializerSettings);
             }
             catch (Exception)
             {

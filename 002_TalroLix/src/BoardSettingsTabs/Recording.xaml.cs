@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using newtypes = Newtonsoft.Json;
+using Newtonsoft.Json;
 using Threading = System.Threading;
 using System.Net.NetworkInformation;
 
@@ -61,13 +61,13 @@ namespace TalroLix.BoardSettingsTabs
 
         public void ParseConfig(string json_string)
         {
-            newtypes.JsonSerializerSettings jsonSerializerSettings;
+            JsonSerializerSettings jsonSerializerSettings;
 
             try
             {
-                jsonSerializerSettings = new newtypes.JsonSerializerSettings();
-                jsonSerializerSettings.MissingMemberHandling = newtypes.MissingMemberHandling.Ignore;
-                config = newtypes.JsonConvert.DeserializeObject<ConfigRecording>(json_string, jsonSerializerSettings);
+                jsonSerializerSettings = new JsonSerializerSettings();
+                jsonSerializerSettings.MissingMemberHandling = MissingMemberHandling.Ignore;
+                config = JsonConvert.DeserializeObject<ConfigRecording>(json_string, jsonSerializerSettings);
             }
 			catch (Exception)
             {

@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using newtypes = Newtonsoft.Json;
+using Newtonsoft.Json;
 using Threading = System.Threading;
 using System.Windows.Media.Animation;
 
@@ -58,14 +58,14 @@ namespace TalroLix.BoardSettingsTabs
 
         public void ParseConfig(string json_string)
         {
-            newtypes.JsonSerializerSettings jsonSerializerSettings;
+            JsonSerializerSettings jsonSerializerSettings;
             SecondaryDeviceInfo config;
 
             try
             {
-                jsonSerializerSettings = new newtypes.JsonSerializerSettings();
-                jsonSerializerSettings.MissingMemberHandling = newtypes.MissingMemberHandling.Ignore;
-                config = newtypes.JsonConvert.DeserializeObject<SecondaryDeviceInfo>(json_string, jsonSerializerSettings);
+                jsonSerializerSettings = new JsonSerializerSettings();
+                jsonSerializerSettings.MissingMemberHandling = MissingMemberHandling.Ignore;
+                config = JsonConvert.DeserializeObject<SecondaryDeviceInfo>(json_string, jsonSerializerSettings);
             }
             catch (Exception)
             {
@@ -180,7 +180,7 @@ namespace TalroLix.BoardSettingsTabs
             // JsonConvert.ToString escapes quotes and backslashes and wraps the text in quotes;
             // the next line strips those outer quotes so the escaped text can be spliced into the
             // hand-built JSON.
-            string value_app2_winpos = newtypes.JsonConvert.ToString(app2_window.Text ?? "");
+            string value_app2_winpos = JsonConvert.ToString(app2_window.Text ?? "");
             value_app2_winpos = value_app2_winpos.Substring(1, value_app2_winpos.Length - 2);
             string value_app2_send_mainapp = app2_send_mainapp.IsChecked.Value ? "1" : "0";
             string value_app2_send_web = app2_send_web.IsChecked.Value ? "1" : "0";
