@@ -1383,14 +1383,14 @@ namespace TalroLix.CameraControl
 
         public void ParseJoystick()
         {
-            double x1 = Joystick.Channels[(int)Joystick.Actions.MOVE_PAN].value;
-            double x2 = Joystick.Channels[(int)Joystick.Actions.MOVE_TILT].value;
-            double thr1 = Joystick.Channels[(int)Joystick.Actions.MOVE_ROLL].value;
+            double pan = Joystick.Channels[(int)Joystick.Actions.MOVE_PAN].value;
+            double tilt = Joystick.Channels[(int)Joystick.Actions.MOVE_TILT].value;
+            double roll = Joystick.Channels[(int)Joystick.Actions.MOVE_ROLL].value;
 
             // Axis values are scaled by Int16.MaxValue, so a full deflection of 1.0 sends 32767,
             // the same range the mouse path reaches at ±0.5.
-            Int16 value1 = (Int16)(x1 * Int16.MaxValue);
-            Int16 value2 = (Int16)(x2 * Int16.MaxValue);
+            Int16 value1 = (Int16)(pan * Int16.MaxValue);
+            Int16 value2 = (Int16)(tilt * Int16.MaxValue);
 
             if (joystick_prev_value1 != value1 || joystick_prev_value2 != value2)
             {

@@ -628,15 +628,14 @@ public partial class DJI_PocketOsmo : UserControl, CameraControlInterface
 
     private void ShowAEPoint(byte point_region)
     {
-        // The region index is row-major with 12 cells per row, and the names as written hold row
-        // in cellIndex and column in rowIndex. Region 30 gives column 6 and row 2, which puts the
-        // marker at x = 6·ActualWidth/13 and y = 2·ActualHeight/8.
-        int cellIndex = (int)Math.Floor(point_region / 12.0);
-        int rowIndex = (int)(point_region % 12);
+        // The region index is row-major with 12 cells per row. Region 30 gives column 6 and row 2,
+        // which puts the marker at x = 6·ActualWidth/13 and y = 2·ActualHeight/8.
+        int row = (int)Math.Floor(point_region / 12.0);
+        int col = point_region % 12;
         double cellWidth = ActualWidth / 13;
         double cellHeight = ActualHeight / 8;
-        double pos_x = rowIndex * cellWidth;
-        double pos_y = cellIndex * cellHeight;
+        double pos_x = col * cellWidth;
+        double pos_y = row * cellHeight;
         try
         {
             ae_point_rect.Margin = new Thickness(pos_x - ae_point_rect.Width / 2, pos_y - ae_point_rect.Height / 2, 0, 0);
@@ -1303,15 +1302,15 @@ public partial class DJI_PocketOsmo : UserControl, CameraControlInterface
 
     public void ParseJoystick()
     {
-        double roll = Joystick.Channels[1].value;
+        double pan = Joystick.Channels[1].value;
         double tilt = Joystick.Channels[2].value;
-        double pan = Joystick.Channels[3].value;
+        double roll = Joystick.Channels[3].value;
 
         // Channel values are scaled by 32767, so 1.0 gives 32767. A command is sent only when one
         // of the three axes has changed.
-        Int16 v1 = (Int16)(roll * 32767);
+        Int16 v1 = (Int16)(pan * 32767);
         Int16 v2 = (Int16)(tilt * 32767);
-        Int16 v3 = (Int16)(pan * 32767);
+        Int16 v3 = (Int16)(roll * 32767);
         if ((v1 != joystick_prev_value1) || (v2 != joystick_prev_value2) || (v3 != joystick_prev_value3))
         {
             joystick_prev_value1 = v1;

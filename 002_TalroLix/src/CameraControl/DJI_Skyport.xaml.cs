@@ -855,14 +855,14 @@ namespace TalroLix.CameraControl
         /// </summary>
         void ShowAEPoint(byte point_region)
         {
-            int point_x = (int)Math.Floor((double)point_region / 12);
-            int point_y = point_region % 12;
+            int row = (int)Math.Floor((double)point_region / 12);
+            int col = point_region % 12;
 
             double location_xone = this.ActualWidth / 13;
             double location_yone = this.ActualHeight / 8;
 
-            double location_xtwo = point_y * location_xone;
-            double location_ytwo = point_x * location_yone;
+            double location_xtwo = col * location_xone;
+            double location_ytwo = row * location_yone;
 
             try
             {
