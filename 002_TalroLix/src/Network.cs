@@ -446,7 +446,7 @@ namespace TalroLix
                             if (mdata[0] == 0x01) // Network Host Info
                             {
                                 double timestamp_now = GetTimestamp();
-                                double d2 = timestamp_now - (double)discovery_timestamp;
+                                double d2 = timestamp_now - discovery_timestamp;
                                 d.AnswerLatency = d2;
 
                                 try
@@ -502,7 +502,7 @@ namespace TalroLix
                         if (mdata[0] == 0x01) // Network Host Info
                         {
                             double timestamp_now = GetTimestamp();
-                            double d = timestamp_now - (double)discovery_timestamp;
+                            double d = timestamp_now - discovery_timestamp;
                             dev.AnswerLatency = d;
 
                             try

@@ -1072,7 +1072,7 @@ namespace TalroLix.CameraControl
 					prev_value1 = val1;
 					prev_value2 = val2;
 					
-					NetworkHelper.SendBinaryCommand(5, (int)0, val1, val2, (short)0);
+					NetworkHelper.SendBinaryCommand(5, 0, val1, val2, (short)0);
 				}
 			}
 		}
@@ -1304,7 +1304,7 @@ namespace TalroLix.CameraControl
 				joystick_prev_value2 = val2n;
 				joystick_prev_value3 = val3n;
 				
-				NetworkHelper.SendBinaryCommand(5, (int)0, val1n, val2n, val3n);
+				NetworkHelper.SendBinaryCommand(5, 0, val1n, val2n, val3n);
 			}
 		}
 

@@ -764,8 +764,8 @@ namespace TalroLix.CameraControl {
 
                     // The focus point is sent as a fraction of the control's size. A click at
                     // (960, 270) on a 1920x1080 control sends "0.500000" and "0.250000".
-                    double val1 = (double)X / (double)ActualWidth;
-                    double val2 = (double)Y / (double)this.ActualHeight;
+                    double val1 = (double)X / ActualWidth;
+                    double val2 = (double)Y / this.ActualHeight;
 
                     // nfi forces "." as the decimal separator, so the value stays parseable on
                     // locales that use a comma.

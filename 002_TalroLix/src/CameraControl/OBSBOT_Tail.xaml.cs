@@ -957,10 +957,10 @@ namespace TalroLix.CameraControl
                 // The box is sent as its centre plus its size, each as a fraction of the player
                 // window. For example a 200x100 box at (300,200) in a 1000x500 window gives centre
                 // 0.4,0.5 and size 0.2,0.2.
-                double click_width = (double)tracking_area_select.Width / (double)player.Width;
-                double click_height = (double)tracking_area_select.Height / (double)player.Height;
-                double margin_left = (double)tracking_area_select.Margin.Left / (double)player.Width + (double)click_width / 2.0;
-                double margin_top = (double)tracking_area_select.Margin.Top / (double)player.Height + (double)click_height / 2.0;
+                double click_width = tracking_area_select.Width / player.Width;
+                double click_height = tracking_area_select.Height / player.Height;
+                double margin_left = tracking_area_select.Margin.Left / player.Width + click_width / 2.0;
+                double margin_top = tracking_area_select.Margin.Top / player.Height + click_height / 2.0;
                 
 
                 NetworkHelper.SendString("!{\"cmd\":\"tracking\",\"param\":\"start\",\"value\":\"" + margin_left.ToString(nfi)+"\",\"value2\":\"" + margin_top.ToString(nfi) + "\",\"value3\":\"" + click_width.ToString(nfi) + "\",\"value4\":\"" + click_height.ToString(nfi) + "\"}");

@@ -57,8 +57,8 @@ namespace TalroLix.SettingsTabs
             save_status.Content = "";
             cvcal.Tracking.configShowDebug = (bool)show_debug_option.IsChecked;
             cvcal.Tracking.configFrameSkip = (bool)skip_frames_option.IsChecked;
-            cvcal.Tracking.configDeadZoneSize = (int)deadzone_size_option.SelectedIndex;
-            cvcal.Tracking.configSpeed = (int)follow_speed_option.SelectedIndex;
+            cvcal.Tracking.configDeadZoneSize = deadzone_size_option.SelectedIndex;
+            cvcal.Tracking.configSpeed = follow_speed_option.SelectedIndex;
             cvcal.Tracking.inversePan = (bool)pan_inverse_option.IsChecked;
             cvcal.Tracking.inverseTilt = (bool)tilt_inverse_option.IsChecked;
             if (Status.SaveConfig())
