@@ -1410,7 +1410,7 @@ namespace TalroLix.CameraControl
         {
             switch (id)
             {
-                case 1:
+                case (int)Joystick.Triggers.CAMERA_MODE_TOGGLE:
                     if (state)
                     {
                         switch (camera_mode)
@@ -1427,7 +1427,7 @@ namespace TalroLix.CameraControl
                     }
                     break;
 
-                case 2:
+                case (int)Joystick.Triggers.REC_SHOT:
                     if (state)
                     {
                         switch (camera_mode)
@@ -1452,7 +1452,7 @@ namespace TalroLix.CameraControl
                     }
                     break;
 
-                case 3:
+                case (int)Joystick.Triggers.FOCUS_MODE:
                     if (state)
                     {
                         // Which focus modes the button cycles through depends on the exact
@@ -1490,7 +1490,7 @@ namespace TalroLix.CameraControl
                         }
                     }
                     break;
-                case 4:
+                case (int)Joystick.Triggers.OPTICAL_ZOOM_IN:
                     if (state)
                     {
                         Status.overlay.ShowQuickMessage("Optical zoom in");
@@ -1506,7 +1506,7 @@ namespace TalroLix.CameraControl
                     );
                     break;
 
-                case 5:
+                case (int)Joystick.Triggers.OPTICAL_ZOOM_OUT:
                     if (state)
                     {
                         Status.overlay.ShowQuickMessage("Optical zoom out");
@@ -1520,7 +1520,7 @@ namespace TalroLix.CameraControl
                     );
                     break;
 
-                case 6:
+                case (int)Joystick.Triggers.CENTER_POSITION:
                     if (state)
                     {
                         // Pan within ±30 degrees counts as facing forward, so the button toggles
@@ -1537,7 +1537,7 @@ namespace TalroLix.CameraControl
                         }
                     }
                     break;
-                case 7:
+                case (int)Joystick.Triggers.POSITION_LOCK:
                     if (state)
                     {
                         if (orientation_lock == 0)

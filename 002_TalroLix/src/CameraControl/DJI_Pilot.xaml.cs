@@ -1313,7 +1313,7 @@ namespace TalroLix.CameraControl
 			switch (id)
 			{
 				// Triggers act on press (state true) only.
-				case 1: // Camera mode (video/photo)
+				case (int)Joystick.Triggers.CAMERA_MODE_TOGGLE: // Camera mode (video/photo)
 					if ((state == true))
 					{
 						switch (camera_mode)
@@ -1329,7 +1329,7 @@ namespace TalroLix.CameraControl
 						}
 					}
 					break;
-				case 2: // REC/SHOT
+				case (int)Joystick.Triggers.REC_SHOT: // REC/SHOT
 					if ((state == true))
 					{
 						switch (camera_mode)
@@ -1353,7 +1353,7 @@ namespace TalroLix.CameraControl
 						}
 					}
 					break;
-				case 3: // Focus mode
+				case (int)Joystick.Triggers.FOCUS_MODE: // Focus mode
 					if ((state == true))
 					{
 						// Switches between AFC and AFS only. In MF or an unknown mode the trigger
@@ -1370,11 +1370,11 @@ namespace TalroLix.CameraControl
 						}
 					}
 					break;
-				case 4:
+				case (int)Joystick.Triggers.OPTICAL_ZOOM_IN:
 					break;
-				case 5:
+				case (int)Joystick.Triggers.OPTICAL_ZOOM_OUT:
 					break;
-				case 6: // Selfie/center position
+				case (int)Joystick.Triggers.CENTER_POSITION: // Selfie/center position
 					if ((state == true))
 					{
 						// If pan is within ±30° of centre the trigger goes to selfie; otherwise it
@@ -1391,7 +1391,7 @@ namespace TalroLix.CameraControl
 						}
 					}
 					break;
-				case 7:
+				case (int)Joystick.Triggers.POSITION_LOCK:
 					break;
 			}
 		}

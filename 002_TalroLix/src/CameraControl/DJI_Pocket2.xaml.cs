@@ -1701,7 +1701,7 @@ namespace TalroLix.CameraControl
         {
             switch (id)
             {
-                case 1: //Video - Photo
+                case (int)Joystick.Triggers.CAMERA_MODE_TOGGLE: //Video - Photo
                     if (state)
                     {
                         switch (camera_mode)
@@ -1717,7 +1717,7 @@ namespace TalroLix.CameraControl
                         }
                     }
                     break;
-                case 2: //Rec-Photo
+                case (int)Joystick.Triggers.REC_SHOT: //Rec-Photo
                     if (state)
                     {
                         switch (camera_mode)
@@ -1743,7 +1743,7 @@ namespace TalroLix.CameraControl
                     break;
                 // Toggles between AFC and AFS. In MF or an unknown mode nothing is sent. The two
                 // ifs cannot both match because focus_type_str holds one value.
-                case 3: //AFC-AFS
+                case (int)Joystick.Triggers.FOCUS_MODE: //AFC-AFS
                     if (state)
                     {
                         if (this.focus_type_str == "AFC")
@@ -1758,7 +1758,7 @@ namespace TalroLix.CameraControl
                         }
                     }
                     break;
-                case 6: //Position
+                case (int)Joystick.Triggers.CENTER_POSITION: //Position
                     if (state)
                     {
                         // A pan under 30 degrees either way counts as centred, so the button goes
@@ -1775,7 +1775,7 @@ namespace TalroLix.CameraControl
                         }
                     }
                     break;
-                case 7: //Orientation lock
+                case (int)Joystick.Triggers.POSITION_LOCK: //Orientation lock
                     if (state)
                     {
                         // The toggle uses the last lock bit from binary telemetry.
@@ -1791,8 +1791,8 @@ namespace TalroLix.CameraControl
                         }
                     }
                     break;
-                case 4: break;
-                case 5: break;
+                case (int)Joystick.Triggers.OPTICAL_ZOOM_IN: break;
+                case (int)Joystick.Triggers.OPTICAL_ZOOM_OUT: break;
             }
         }
     }

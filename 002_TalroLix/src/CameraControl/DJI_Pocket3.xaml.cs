@@ -1592,7 +1592,7 @@ namespace TalroLix.CameraControl
 		{
 			switch (id)
 			{
-				case 1: //btnPhotoVideo
+				case (int)Joystick.Triggers.CAMERA_MODE_TOGGLE: //btnPhotoVideo
 					if (state)
 					{
 						switch (camera_mode)
@@ -1609,7 +1609,7 @@ namespace TalroLix.CameraControl
 					}
 					break;
 
-				case 2: //btnRecord
+				case (int)Joystick.Triggers.REC_SHOT: //btnRecord
 					if (state)
 					{
 						switch (camera_mode)
@@ -1634,7 +1634,7 @@ namespace TalroLix.CameraControl
 					}
 					break;
 
-				case 3: //btnFocus
+				case (int)Joystick.Triggers.FOCUS_MODE: //btnFocus
 					if (state)
 					{
 						if (focus_type_str == "AFC")
@@ -1651,7 +1651,7 @@ namespace TalroLix.CameraControl
 					}
 					break;
 
-				case 6: //btnGimbalPosition
+				case (int)Joystick.Triggers.CENTER_POSITION: //btnGimbalPosition
 					if (state)
 					{
 						// The gimbal toggles between selfie and centre position depending on
@@ -1669,7 +1669,7 @@ namespace TalroLix.CameraControl
 					}
 					break;
 
-				case 7: //btnGimbalLock
+				case (int)Joystick.Triggers.POSITION_LOCK: //btnGimbalLock
 					if (state)
 					{
 						if (orientation_lock == 0)

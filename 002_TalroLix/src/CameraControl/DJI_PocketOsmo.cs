@@ -1327,7 +1327,7 @@ public partial class DJI_PocketOsmo : UserControl, CameraControlInterface
             // Trigger 1 switches between photo and video, 2 records or shoots, 3 switches between
             // AFS and AFC, 6 changes position and 7 toggles orientation lock. Triggers 4 and 5 do
             // nothing.
-            case 1:
+            case (int)Joystick.Triggers.CAMERA_MODE_TOGGLE:
                 if (state == true)
                 {
                     switch (camera_mode)
@@ -1343,7 +1343,7 @@ public partial class DJI_PocketOsmo : UserControl, CameraControlInterface
                     }
                 }
                 break;
-            case 2:
+            case (int)Joystick.Triggers.REC_SHOT:
                 if (state == true)
                 {
                     switch (camera_mode)
@@ -1367,7 +1367,7 @@ public partial class DJI_PocketOsmo : UserControl, CameraControlInterface
                     }
                 }
                 break;
-            case 3:
+            case (int)Joystick.Triggers.FOCUS_MODE:
                 if (state == true)
                 {
                     switch (focus_type_str)
@@ -1383,7 +1383,7 @@ public partial class DJI_PocketOsmo : UserControl, CameraControlInterface
                     }
                 }
                 break;
-            case 6:
+            case (int)Joystick.Triggers.CENTER_POSITION:
                 if (state == true)
                 {
                     // The button toggles position: within ±30° of pan it goes to selfie, otherwise
@@ -1400,10 +1400,10 @@ public partial class DJI_PocketOsmo : UserControl, CameraControlInterface
                     }
                 }
                 break;
-            case 4:
-            case 5:
+            case (int)Joystick.Triggers.OPTICAL_ZOOM_IN:
+            case (int)Joystick.Triggers.OPTICAL_ZOOM_OUT:
                 break;
-            case 7:
+            case (int)Joystick.Triggers.POSITION_LOCK:
                 if (state == true)
                 {
                     // Orientation lock is toggled from the last state reported in a status packet.

@@ -1625,10 +1625,10 @@ namespace TalroLix.CameraControl
 		{
 			switch (id)
 			{
-				case 1:
+				case (int)Joystick.Triggers.CAMERA_MODE_TOGGLE:
 				break;
 
-				case 2:
+				case (int)Joystick.Triggers.REC_SHOT:
 					break;
 			}
 		}

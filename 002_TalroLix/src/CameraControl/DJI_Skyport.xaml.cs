@@ -1728,7 +1728,7 @@ namespace TalroLix.CameraControl
         {
             switch (id)
             {
-                case 1:
+                case (int)Joystick.Triggers.CAMERA_MODE_TOGGLE:
                     if (state)
                     {
                         switch (camera_mode)
@@ -1745,7 +1745,7 @@ namespace TalroLix.CameraControl
                     }
                     break;
 
-                case 2:
+                case (int)Joystick.Triggers.REC_SHOT:
                     if (state)
                     {
                         switch (camera_mode)
@@ -1770,7 +1770,7 @@ namespace TalroLix.CameraControl
                     }
                     break;
 
-                case 3:
+                case (int)Joystick.Triggers.FOCUS_MODE:
                     if (state)
                     {
                         // The two checks are sequential, but the first only sends a command and
@@ -1788,11 +1788,11 @@ namespace TalroLix.CameraControl
                     }
                     break;
 
-                case 4:
-                case 5:
+                case (int)Joystick.Triggers.OPTICAL_ZOOM_IN:
+                case (int)Joystick.Triggers.OPTICAL_ZOOM_OUT:
                     break;
 
-                case 6:
+                case (int)Joystick.Triggers.CENTER_POSITION:
                     if (state)
                     {
                         // Within 30 degrees of relative pan this goes to selfie, otherwise back to

@@ -1145,7 +1145,7 @@ namespace TalroLix.CameraControl
         {
             switch (id)
             {
-                case 1:
+                case (int)Joystick.Triggers.CAMERA_MODE_TOGGLE:
                     if (state)
                     {
                         switch (this.camera_mode)
@@ -1155,7 +1155,7 @@ namespace TalroLix.CameraControl
                         }
                     }
                     break;
-                case 2:
+                case (int)Joystick.Triggers.REC_SHOT:
                     if (state)
                     {
                         switch (this.camera_mode)
@@ -1181,7 +1181,7 @@ namespace TalroLix.CameraControl
                     }
                     break;
                 
-                case 3:
+                case (int)Joystick.Triggers.FOCUS_MODE:
                     if (state)
                     {
                         switch (this.camera_model)
@@ -1222,15 +1222,15 @@ namespace TalroLix.CameraControl
                     }
                     break;
                 
-                case 4:
+                case (int)Joystick.Triggers.OPTICAL_ZOOM_IN:
                     if (state) Status.overlay.ShowQuickMessage("Optical zoom in");
                     NetworkHelper.SendBinaryCommand((byte)CameraBinaryProtocol.CAMERA_COMMANDS.ZOOM, (byte)CameraBinaryProtocol.CAMERA_ZOOM.OPTICAL, (short)(state ? 1 : 0), 0);
                     break;
-                case 5:
+                case (int)Joystick.Triggers.OPTICAL_ZOOM_OUT:
                     if (state) Status.overlay.ShowQuickMessage("Optical zoom out");
                     NetworkHelper.SendBinaryCommand((byte)CameraBinaryProtocol.CAMERA_COMMANDS.ZOOM, (byte)CameraBinaryProtocol.CAMERA_ZOOM.OPTICAL, (short)(state ? -1 : 0), 0);
                     break;
-                case 6:
+                case (int)Joystick.Triggers.CENTER_POSITION:
                     if (state)
                     {
                         // Within ±30° of pan the head goes to the selfie position, otherwise it
@@ -1248,7 +1248,7 @@ namespace TalroLix.CameraControl
                     }
                     break;
                 
-                case 7:
+                case (int)Joystick.Triggers.POSITION_LOCK:
                     if (state)
                     {
                         // Uses the lock byte from the last binary state packet to choose lock or

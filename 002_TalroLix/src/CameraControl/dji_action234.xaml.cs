@@ -850,7 +850,7 @@ namespace TalroLix.CameraControl
         {
             switch (id)
             {
-                case 1:
+                case (int)Joystick.Triggers.CAMERA_MODE_TOGGLE:
                     if (state)
                     {
                         // Until telemetry has reported a camera mode, neither trigger sends
@@ -868,7 +868,7 @@ namespace TalroLix.CameraControl
                         }
                     }
                     break;
-                case 2:
+                case (int)Joystick.Triggers.REC_SHOT:
                     if (state)
                     {
                         switch (camera_mode)
