@@ -263,7 +263,7 @@ namespace TalroLix
         private static int joystick_prev_value1 = 0;
         private static void ParseJoystick()
         {
-            double value1 = Joystick.Channels[4].value;
+            double value1 = Joystick.Channels[(int)Joystick.Actions.WIRAL_MOVE].value;
             // The axis value is scaled by the device's max_speed. For example, 0.5 × 200 gives
             // 100. When max_speed is 0 (no status received yet), every value becomes 0.
             int value1I = (int)(value1 * wiralStatus.max_speed);

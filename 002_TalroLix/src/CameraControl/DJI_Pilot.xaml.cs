@@ -1288,9 +1288,9 @@ namespace TalroLix.CameraControl
 
 		public void ParseJoystick()
 		{
-			double val1 = Joystick.Channels[1].value;
-			double val2 = Joystick.Channels[2].value;
-			double val3 = Joystick.Channels[3].value;
+			double val1 = Joystick.Channels[(int)Joystick.Actions.MOVE_PAN].value;
+			double val2 = Joystick.Channels[(int)Joystick.Actions.MOVE_TILT].value;
+			double val3 = Joystick.Channels[(int)Joystick.Actions.MOVE_ROLL].value;
 			
 			// Channel values are scaled to a signed 16-bit speed, e.g. 1.0 gives 32767. Only
 			// changes are sent.

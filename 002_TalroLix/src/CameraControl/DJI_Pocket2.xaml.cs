@@ -1675,9 +1675,9 @@ namespace TalroLix.CameraControl
         /// </summary>
         public void ParseJoystick()
         {
-            double yaw = Joystick.Channels[1].value;
-            double Pitch = Joystick.Channels[2].value;
-            double Roll = Joystick.Channels[3].value;
+            double yaw = Joystick.Channels[(int)Joystick.Actions.MOVE_PAN].value;
+            double Pitch = Joystick.Channels[(int)Joystick.Actions.MOVE_TILT].value;
+            double Roll = Joystick.Channels[(int)Joystick.Actions.MOVE_ROLL].value;
 
             short value1 = (short)(yaw * 32767);
             short value2 = (short)(Pitch * 32767);

@@ -1568,9 +1568,9 @@ namespace TalroLix.CameraControl
 
 		public void ParseJoystick()
 		{
-			double pan = Joystick.Channels[1].value;
-			double tilt = Joystick.Channels[2].value;
-			double zoom = Joystick.Channels[3].value;
+			double pan = Joystick.Channels[(int)Joystick.Actions.MOVE_PAN].value;
+			double tilt = Joystick.Channels[(int)Joystick.Actions.MOVE_TILT].value;
+			double zoom = Joystick.Channels[(int)Joystick.Actions.MOVE_ROLL].value;
 
 			// Joystick axes are scaled by 32767, unlike the mouse path's 65535 scale clamped at
 			// half, so full deflection gives the same maximum speed.

@@ -1302,9 +1302,9 @@ public partial class DJI_PocketOsmo : UserControl, CameraControlInterface
 
     public void ParseJoystick()
     {
-        double pan = Joystick.Channels[1].value;
-        double tilt = Joystick.Channels[2].value;
-        double roll = Joystick.Channels[3].value;
+        double pan = Joystick.Channels[(int)Joystick.Actions.MOVE_PAN].value;
+        double tilt = Joystick.Channels[(int)Joystick.Actions.MOVE_TILT].value;
+        double roll = Joystick.Channels[(int)Joystick.Actions.MOVE_ROLL].value;
 
         // Channel values are scaled by 32767, so 1.0 gives 32767. A command is sent only when one
         // of the three axes has changed.

@@ -1697,9 +1697,9 @@ namespace TalroLix.CameraControl
         public void ParseJoystick()
         {
             // считываем значения с каналов геймпада
-            double posX = Joystick.Channels[1].value;
-            double posY = Joystick.Channels[2].value;
-            double posZ = Joystick.Channels[3].value;
+            double posX = Joystick.Channels[(int)Joystick.Actions.MOVE_PAN].value;
+            double posY = Joystick.Channels[(int)Joystick.Actions.MOVE_TILT].value;
+            double posZ = Joystick.Channels[(int)Joystick.Actions.MOVE_ROLL].value;
 
             // Channel values are fractions of full scale, mapped onto short. A value of 1.0 gives
             // 32767.

@@ -1119,9 +1119,9 @@ namespace TalroLix.CameraControl
 
         public void ParseJoystick()
         {
-            double angle = (double)Joystick.Channels[1].value;
-            double tilt = (double)Joystick.Channels[2].value;
-            double zoom = (double)Joystick.Channels[3].value;
+            double angle = Joystick.Channels[(int)Joystick.Actions.MOVE_PAN].value;
+            double tilt = Joystick.Channels[(int)Joystick.Actions.MOVE_TILT].value;
+            double zoom = Joystick.Channels[(int)Joystick.Actions.MOVE_ROLL].value;
 
             // Channel values are scaled by 32767, so a full deflection of 1.0 maps to the largest
             // short. Commands are sent only when a value changes.
