@@ -322,7 +322,7 @@ namespace TalroLix.CameraControl
             Status.cameraTelemetryTimestamp = Network.GetTimestamp();
             // Byte 1 selects the packet kind: 0 is the camera state, 1 is the histogram. The state
             // branch reads up to data[11], so a packet needs at least 12 bytes.
-            if (data[1] == 0)
+            if (data[1] == (byte)TelemetryTypes.BINARY_TELEMETRY1)
             {
                 byte cam_state_info = data[9];
                 byte cam_state_info2 = data[11];
@@ -389,7 +389,7 @@ namespace TalroLix.CameraControl
                 }));
 
             } // binary telemetry 1
-            if (data[1] == 1) // histogram
+            if (data[1] == (byte)TelemetryTypes.BINARY_TELEMETRY2) // histogram
             {
                 histogramTimestamp = Network.GetTimestamp();
                 // The length passed excludes 2 + 10 + 3 bytes of non-histogram data from the

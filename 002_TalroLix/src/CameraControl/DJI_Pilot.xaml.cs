@@ -422,7 +422,7 @@ namespace TalroLix.CameraControl
 		{
 			Status.cameraTelemetryTimestamp = Network.GetTimestamp();
 			
-			if (data != null && data.Length >= 32 && data[1] == 0) // TelemetryTypes.BINARY_TELEMETRY1
+			if (data != null && data.Length >= 32 && data[1] == (byte)TelemetryTypes.BINARY_TELEMETRY1)
 			{
 				// Absolute pan, tilt and roll are signed 16-bit values in tenths of a degree at
 				// bytes 3-8, e.g. 0x84,0x03 is 900, which is 90.0°.

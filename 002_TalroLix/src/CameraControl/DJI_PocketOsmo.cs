@@ -362,7 +362,7 @@ public partial class DJI_PocketOsmo : UserControl, CameraControlInterface
         Status.cameraTelemetryTimestamp = Network.GetTimestamp();
         // Byte 1 picks the packet kind: 0 is status, 1 is histogram and 2 is tracking. Any other
         // value is ignored. Byte 0 is never read here.
-        if (data[1] == 0)
+        if (data[1] == (byte)TelemetryTypes.BINARY_TELEMETRY1)
         {
             orientation_lock = (byte)(data[2] & 0x1);
             upside_down = (byte)((data[2] >> 1) & 0x1);
@@ -568,7 +568,7 @@ public partial class DJI_PocketOsmo : UserControl, CameraControlInterface
                 ShowAEPoint(ae_point);
             });
         }
-        if (data[1] == 1)
+        if (data[1] == (byte)TelemetryTypes.BINARY_TELEMETRY2)
         {
             histogramTimestamp = Network.GetTimestamp();
             // The histogram payload is the packet minus 15 bytes: the 2 header bytes plus 10 plus
@@ -576,7 +576,7 @@ public partial class DJI_PocketOsmo : UserControl, CameraControlInterface
             histogram?.SetHistagram(data, data.Length - 2 - 10 - 3);
             histogram?.DrawLayer();
         }
-        if (data[1] == 2)
+        if (data[1] == (byte)TelemetryTypes.BINARY_TELEMETRY3)
         {
             bool tracking_good = (data[2] == 1) ? true : false;
             // Tracking values are unsigned 16-bit little-endian numbers scaled to 0..1. The box is

@@ -96,7 +96,7 @@ namespace TalroLix.CameraControl
 
             // Only INFO packets (type byte 0) are handled. Byte 2 equal to 1 means the camera is
             // active, and the packet must be at least 5 bytes long.
-            if (data[1] == 0) // INFO
+            if (data[1] == (byte)TelemetryTypes.BINARY_TELEMETRY1) // INFO
             {
 
                 bool camera_active = data[2] == 1;

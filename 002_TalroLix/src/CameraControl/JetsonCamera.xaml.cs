@@ -172,7 +172,7 @@ namespace TalroLix.CameraControl
 		{
 			Status.cameraTelemetryTimestamp = Network.GetTimestamp();
 
-			if (data[1] == 0)
+			if (data[1] == (byte)TelemetryTypes.BINARY_TELEMETRY1)
 			{
 				bool camera_active = (data[2] == 1);
 				recordActive = Status.overlay.onboardRecordingState.Active;

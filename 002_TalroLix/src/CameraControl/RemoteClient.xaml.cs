@@ -135,7 +135,7 @@ namespace TalroLix.CameraControl
         {
             Status.cameraTelemetryTimestamp = Network.GetTimestamp();
 
-            if (data[1] == 0)
+            if (data[1] == (byte)TelemetryTypes.BINARY_TELEMETRY1)
             {
                 bool camera_active = (data[2] == 1);
                 Int16 record_time_sec = data[4];

@@ -132,7 +132,7 @@ namespace TalroLix.CameraControl
         {
             Status.cameraTelemetryTimestamp = Network.GetTimestamp();
             Boolean camera_active;
-            if (data[1] == 0) //Telemetry bank 1
+            if (data[1] == (byte)TelemetryTypes.BINARY_TELEMETRY1) //Telemetry bank 1
             {
                 camera_active = (data[2] == 1);
                 byte rec_state = data.Length > 4 ? data[4] : (byte)0;

@@ -176,7 +176,7 @@ namespace TalroLix.CameraControl
 
             // Only binary telemetry of type 0 is handled. Byte 2 is the camera-active flag and
             // byte 4 is the shot state (0 none, 1 busy, 2 shot).
-            if (data[1] == 0)
+            if (data[1] == (byte)TelemetryTypes.BINARY_TELEMETRY1)
             {
                 bool camera_active = data[2] == 1;
                 byte shot_state = data[4];
