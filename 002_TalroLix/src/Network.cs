@@ -332,7 +332,7 @@ namespace TalroLix
             // Header
             PacketHeader header;
             header.start_byte = START_BYTE;
-            header.type = 0x00; // TYPE
+            header.type = (byte)PacketType.DATA;
             // The cast truncates lengths above 65535, so larger payloads get a wrong length field.
             header.payload_len = (UInt16)len;
             header.counter = packetCounter;
