@@ -708,7 +708,7 @@ namespace TalroLix.Restreaming
     }
 
     /// <summary>
-    /// Runs a GStreamer pipeline that reads H.264 from local UDP port 1120's constant 5003, packs
+    /// Runs a GStreamer pipeline that reads H.264 from local UDP port RESTREAM_PORT (5003), packs
     /// it as RTP and sends it to every host:port in ClientsListString.
     /// </summary>
     public static class RTP
