@@ -278,7 +278,7 @@ namespace TalroLix.CameraControl
                     break;
                 // Reset only restores the sliders to the last values the board reported. cmd stays
                 // empty, so nothing is sent.
-                case "colorfx_пet_button":
+                case "colorfx_reset_button":
                     colorfx_u_slider.Value = current_colorfx_u;
                     colorfx_v_slider.Value = current_colorfx_v;
                     break;
