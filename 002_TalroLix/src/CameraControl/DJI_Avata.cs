@@ -394,8 +394,8 @@ namespace TalroLix.CameraControl
                                     voltage = Convert.ToUInt16(value);
                                 }
                                 catch { }
-                                double voltage_who = voltage / 1000.0;
-                                value_batteryvoltage.Text = voltage_who.ToString("F1", nfi) + "V";
+                                double volts = voltage / 1000.0;
+                                value_batteryvoltage.Text = volts.ToString("F1", nfi) + "V";
                                 value_batteryvoltage.Visibility = voltage > 0 ? Visibility.Visible : Visibility.Collapsed;
                                 break;
                             case "battery_level":

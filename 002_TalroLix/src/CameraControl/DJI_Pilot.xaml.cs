@@ -327,15 +327,15 @@ namespace TalroLix.CameraControl
 								}
 								break;
 							case "ir_zoom":
-								int ircola = 0;
+								int irzoom = 0;
 								try
 								{
 									// The camera reports IR zoom times 100, e.g. "200" gives "2x".
 									// Values above 255 fail Convert.ToByte and fall back to "0x".
-									ircola = Convert.ToByte(val) / 100;
+									irzoom = Convert.ToByte(val) / 100;
 								}
 								catch { }
-								Common.SetComboValue(this.actionComboIrZoom, ircola.ToString() + "x");
+								Common.SetComboValue(this.actionComboIrZoom, irzoom.ToString() + "x");
 								break;
 							case "ir_color_mode":
 								Common.SetComboValue(this.actionComboIrColor, val);
@@ -1092,10 +1092,10 @@ namespace TalroLix.CameraControl
 				player.Cursor = Cursors.SizeAll;
 				// The focus point is sent as a fraction of the control size with six decimals and
 				// a "." separator, whatever the system culture.
-				double xxx = X / this.ActualWidth;
-				double yyy = Y / this.ActualHeight;
-				string x2 = xxx.ToString("F6", nfi);
-				string y2 = yyy.ToString("F6", nfi);
+				double fx = X / this.ActualWidth;
+				double fy = Y / this.ActualHeight;
+				string x2 = fx.ToString("F6", nfi);
+				string y2 = fy.ToString("F6", nfi);
 				NetworkHelper.SendString("!{\"cmd\":\"focus\",\"param\":\"point\",\"value\":\"" + x2 + "\",\"value2\":\"" + y2 + "\"}");
 			}
 			else if (t == MoveType.SET_EXPOSURE)
