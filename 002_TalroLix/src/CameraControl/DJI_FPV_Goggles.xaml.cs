@@ -381,16 +381,6 @@ namespace TalroLix.CameraControl
 
         public void onMouseUpUniversal(int X, int Y, uint button)
         {
-            // A release over the right control block clears the origin, sends the zero command and
-            // returns.
-            if (X > (Status.overlay.Width - ControlBlockRight.ActualWidth))
-            {
-                startX = 0;
-                startY = 0;
-                NetworkHelper.SendBinaryCommand(5, 0x00, 0, 0, 0);
-                return;
-            }
-
             startX = 0;
             startY = 0;
             // Sends zero on both axes, so the movement stops when the button is released.

@@ -1884,14 +1884,6 @@ namespace TalroLix.CameraControl
 
         public void onMouseUpUniversal(int X, int Y, uint button)
         {
-            if (X > Status.overlay.Width - this.ControlBlockRight.ActualWidth)
-            {
-                this.startX = 0;
-                this.startY = 0;
-                NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
-                return;
-            }
-
             // Releasing the button ends the drag and sends zero speeds to stop the gimbal.
             startX = 0;
             startY = 0;

@@ -670,17 +670,9 @@ namespace TalroLix.CameraControl
             switch (mouseMoveType)
             {
                 case MoveType.RELATIVE:
-                    if (X > Status.overlay.Width - ControlBlockRight.ActualWidth)
-                    {
-                        startX = 0;
-                        startY = 0;
-                        NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
-                        return;
-                    }
                     startX = 0;
                     startY = 0;
-                    // Release sends zero pan, tilt and zoom, so the gimbal stops, also over the
-                    // right panel.
+                    // Release sends zero pan, tilt and zoom, so the gimbal stops.
                     NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
                     break;
             } // switch mouseMoveType

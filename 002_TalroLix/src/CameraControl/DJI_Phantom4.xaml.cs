@@ -1016,14 +1016,6 @@ namespace TalroLix.CameraControl
         }
         public void onMouseUpUniversal(int X, int Y, uint button)
         {
-            if (X > Status.overlay.Width - ControlBlockRight.ActualWidth)
-            {
-                startX = 0;
-                startY = 0;
-                NetworkHelper.SendBinaryCommand(0x05, 0, 0, 0, 0);
-                return;
-            }
-
             startX = 0;
             startY = 0;
 

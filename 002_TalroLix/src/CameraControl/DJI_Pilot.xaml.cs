@@ -1132,14 +1132,6 @@ namespace TalroLix.CameraControl
 		{
 			MoveType t = mouseMoveType;
 
-			if (X > Status.overlay.Width - ControlBlockRight.ActualWidth)
-			{
-				startX = 0;
-				startY = 0;
-				NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
-				return;
-			}
-
 			startX = 0;
 			startY = 0;
 			// Releasing the mouse always sends zero speeds to stop the gimbal.

@@ -1442,20 +1442,11 @@ namespace TalroLix.CameraControl
             {
                 case MoveType.RELATIVE:
                 default:
-                    if (X > (Status.overlay.Width - ControlBlockRight.ActualWidth))
-                    {
-                        startX = 0;
-                        startY = 0;
-                        NetworkHelper.SendBinaryCommand(0x05, 0x00, 0, 0, 0);
-                    }
-                    else
-                    {
-                        // Releasing the button sends zero speed, so the gimbal stops when the drag
-                        // ends.
-                        startX = 0;
-                        startY = 0;
-                        NetworkHelper.SendBinaryCommand(0x05, 0x00, 0, 0, 0);
-                    }
+                    // Releasing the button sends zero speed, so the gimbal stops when the drag
+                    // ends.
+                    startX = 0;
+                    startY = 0;
+                    NetworkHelper.SendBinaryCommand(0x05, 0x00, 0, 0, 0);
                     break;
                 case MoveType.SET_TRACKING_AREA:
                     // Converts the dragged rectangle into a centre and size relative to the

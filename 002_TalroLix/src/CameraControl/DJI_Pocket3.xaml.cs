@@ -1340,14 +1340,6 @@ namespace TalroLix.CameraControl
 				case MoveType.RELATIVE:
 				default:
 					{
-						if (X > Status.overlay.Width - ControlBlockRight.ActualWidth)
-						{
-							startX = 0.0;
-							startY = 0.0;
-							NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
-							break;
-						}
-
 						startX = 0.0f;
 						startY = 0.0f;
 						// Sending zero speeds on release stops the gimbal. Without it, the last

@@ -1115,13 +1115,6 @@ public partial class DJI_PocketOsmo : UserControl, CameraControlInterface
         {
             case MoveType.RELATIVE:
             default:
-                if (X > (Status.overlay.Width - ControlBlockRight.ActualWidth))
-                {
-                    startX = 0;
-                    startY = 0;
-                    NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0); // stop
-                    return;
-                }
                 startX = 0; startY = 0;
                 // Releasing the button always sends zero speeds, which stops a drag move.
                 NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0); // stop

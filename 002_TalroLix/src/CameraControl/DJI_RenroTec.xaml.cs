@@ -671,15 +671,6 @@ namespace TalroLix.CameraControl
                     break;
 
                 case MoveType.RELATIVE:
-                    // Skip panel
-                    if (X > (Status.overlay.Width - ControlBlockRight.ActualWidth))
-                    {
-                        startX = 0;
-                        startY = 0;
-                        NetworkHelper.SendBinaryCommand(5, 0, (short)0, (short)0, (short)0);
-                        break;
-                    }
-
                     startX = 0;
                     startY = 0;
 

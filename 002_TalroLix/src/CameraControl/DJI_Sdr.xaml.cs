@@ -1441,14 +1441,6 @@ namespace TalroLix.CameraControl
 			{
 				case MoveType.RELATIVE:
 				default:
-					if (X > (Status.overlay.Width - ControlBlockRight.ActualWidth))
-					{
-						startX = 0;
-						startY = 0;
-						NetworkHelper.SendBinaryCommand(5, 0, 0, 0);
-						return;
-					}
-
 					startX = 0;
 					startY = 0;
 

@@ -1481,14 +1481,6 @@ namespace TalroLix.CameraControl
 
         public void onMouseUpUniversal(int X, int Y, uint button)
         {
-            if (X > Status.overlay.Width - ControlBlockRight.ActualWidth)
-            {
-                startX = 0;
-                startY = 0;
-                NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
-                return;
-            }
-
             // Releasing the button ends the drag and always sends zero speed, so the gimbal never
             // keeps moving after release.
             startX = 0;

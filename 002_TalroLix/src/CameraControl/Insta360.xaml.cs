@@ -577,13 +577,6 @@ namespace TalroLix.CameraControl
 
         public void onMouseUpUniversal(int X, int Y, uint button)
         {
-            if (X > Status.overlay.Width - ControlBlockRight.ActualWidth)
-            {
-                startX = 0;
-                startY = 0;
-                NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
-                return;
-            }
             // All zeros stops the movement that the drag was driving.
             startX = 0;
             startY = 0;

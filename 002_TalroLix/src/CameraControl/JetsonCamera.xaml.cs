@@ -434,14 +434,6 @@ namespace TalroLix.CameraControl
 
 		public void onMouseUpUniversal(int X, int Y, uint button)
 		{
-			if (X > (Status.overlay.Width - this.ControlBlockRight.ActualWidth))
-			{
-				startX = 0.0;
-				startY = 0.0;
-				NetworkHelper.SendBinaryCommand(JetsonCamera.PACKTYPE_MOUSEMOVE, 0, 0, 0, 0);
-				return;
-			}
-
 			startX = 0.0;
 			startY = 0.0;
 

@@ -976,20 +976,11 @@ namespace TalroLix.CameraControl
                 return;
             }
 
-            if (X > Status.overlay.Width - this.ControlBlockRight.ActualWidth)
-            {
-                startX = 0;
-                startY = 0;
-                NetworkHelper.SendBinaryCommand((byte)CameraBinaryProtocol.CAMERA_COMMANDS.MOVE, (byte)CameraBinaryProtocol.CAMERA_MOVE.MOVE, 0, 0);
-            }
-            else
-            {
-                startX = 0;
-                startY = 0;
-                // Ending a drag always sends a zero move so the gimbal stops rather than
-                // continuing at the last speed.
-                NetworkHelper.SendBinaryCommand((byte)CameraBinaryProtocol.CAMERA_COMMANDS.MOVE, (byte)CameraBinaryProtocol.CAMERA_MOVE.MOVE, 0, 0);
-            }
+            startX = 0;
+            startY = 0;
+            // Ending a drag always sends a zero move so the gimbal stops rather than
+            // continuing at the last speed.
+            NetworkHelper.SendBinaryCommand((byte)CameraBinaryProtocol.CAMERA_COMMANDS.MOVE, (byte)CameraBinaryProtocol.CAMERA_MOVE.MOVE, 0, 0);
         }
 
         public void onMouseWheelUniversal(int Rotation)

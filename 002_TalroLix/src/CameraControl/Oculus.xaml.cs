@@ -430,14 +430,6 @@ namespace TalroLix.CameraControl
 
         public void onMouseUpUniversal(int X, int Y, uint button)
         {
-            if (X > Status.overlay.Width - ControlBlockRight.ActualWidth)
-            {
-                this.startX = 0;
-                this.startY = 0;
-                NetworkHelper.SendBinaryCommand(5, (byte)0x00, 0, 0, 0);
-                return;
-            }
-
             startX = 0;
             startY = 0;
 

@@ -370,14 +370,6 @@ namespace TalroLix.CameraControl
         /// </summary>
         public void onMouseUpUniversal(int X, int Y, uint button)
         {
-            if (X > Status.overlay.Width - ControlBlockRight.ActualWidth)
-            {
-                startX = 0;
-                startY = 0;
-                NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
-                return;
-            }
-
             startX = 0;
             startY = 0;
             NetworkHelper.SendBinaryCommand(5, 0, 0, 0, 0);
