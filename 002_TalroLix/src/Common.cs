@@ -148,6 +148,23 @@ namespace TalroLix
         }
 
         /// <summary>
+        /// Centres rt on element once the element is first laid out, for an element whose size is
+        /// still 0. The handler removes itself, so repeated calls leave no handlers behind.
+        /// </summary>
+        public static void CenterWhenLoaded(FrameworkElement element, RotateTransform rt)
+        {
+            if (element.IsLoaded) return;
+            RoutedEventHandler onLoaded = null;
+            onLoaded = (s, e) =>
+            {
+                rt.CenterX = element.ActualWidth / 2;
+                rt.CenterY = element.ActualHeight / 2;
+                element.Loaded -= onLoaded;
+            };
+            element.Loaded += onLoaded;
+        }
+
+        /// <summary>
         /// The descendants in the visual tree of type T with the given name.
         /// </summary>
         public static IEnumerable<T> FindChildrenByName<T>(this DependencyObject parent, string name) where T : FrameworkElement

@@ -1169,17 +1169,7 @@ namespace TalroLix.CameraControl
             drone_heading_circle.RenderTransform = rt;
 
 
-            if (!drone_heading_circle.IsLoaded)
-            {
-                RoutedEventHandler onLoaded = null;
-                onLoaded = (s, e) =>
-                {
-                    rt.CenterX = drone_heading_circle.ActualWidth / 2;
-                    rt.CenterY = drone_heading_circle.ActualHeight / 2;
-                    drone_heading_circle.Loaded -= onLoaded;
-                };
-                drone_heading_circle.Loaded += onLoaded;
-            }
+            Common.CenterWhenLoaded(drone_heading_circle, rt);
         }
         private void ShowHomeHeading(double angle)
         {
@@ -1192,17 +1182,7 @@ namespace TalroLix.CameraControl
             drone_home_circle.RenderTransform = rt;
 
 
-            if (!drone_home_circle.IsLoaded)
-            {
-                RoutedEventHandler onLoaded = null;
-                onLoaded = (s, e) =>
-                {
-                    rt.CenterX = drone_home_circle.ActualWidth / 2;
-                    rt.CenterY = drone_home_circle.ActualHeight / 2;
-                    drone_home_circle.Loaded -= onLoaded;
-                };
-                drone_home_circle.Loaded += onLoaded;
-            }
+            Common.CenterWhenLoaded(drone_home_circle, rt);
         }
         private void ShowZeroHeading(double angle)
         {
@@ -1226,17 +1206,7 @@ namespace TalroLix.CameraControl
             drone_zero_circle.RenderTransform = rt;
 
 
-            if (!drone_zero_circle.IsLoaded)
-            {
-                RoutedEventHandler onLoaded = null;
-                onLoaded = (s, e) =>
-                {
-                    rt.CenterX = drone_zero_circle.ActualWidth / 2;
-                    rt.CenterY = drone_zero_circle.ActualHeight / 2;
-                    drone_zero_circle.Loaded -= onLoaded;
-                };
-                drone_zero_circle.Loaded += onLoaded;
-            }
+            Common.CenterWhenLoaded(drone_zero_circle, rt);
         }
 
         /// <summary>

@@ -1238,16 +1238,7 @@ namespace TalroLix.CameraControl
             rt.CenterX = this.drone_heading_circle.ActualWidth / 2;
             rt.CenterY = this.drone_heading_circle.ActualHeight / 2;
             this.drone_heading_circle.RenderTransform = rt;
-            if (!this.drone_heading_circle.IsLoaded)
-            {
-                RoutedEventHandler onLoaded = null;
-                onLoaded = (s, e) => {
-                    rt.CenterX = this.drone_heading_circle.ActualWidth / 2;
-                    rt.CenterY = this.drone_heading_circle.ActualHeight / 2;
-                    this.drone_heading_circle.Loaded -= onLoaded;
-                };
-                this.drone_heading_circle.Loaded += onLoaded;
-            }
+            Common.CenterWhenLoaded(this.drone_heading_circle, rt);
         }
 
         private void ShowHomeHeading(double angle)
@@ -1267,16 +1258,7 @@ namespace TalroLix.CameraControl
             rt.CenterX = this.drone_home_circle.ActualWidth / 2;
             rt.CenterY = this.drone_home_circle.ActualHeight / 2;
             this.drone_home_circle.RenderTransform = rt;
-            if (!this.drone_home_circle.IsLoaded)
-            {
-                RoutedEventHandler onLoaded = null;
-                onLoaded = (s, e) => {
-                    rt.CenterX = this.drone_home_circle.ActualWidth / 2;
-                    rt.CenterY = this.drone_home_circle.ActualHeight / 2;
-                    this.drone_home_circle.Loaded -= onLoaded;
-                };
-                this.drone_home_circle.Loaded += onLoaded;
-            }
+            Common.CenterWhenLoaded(this.drone_home_circle, rt);
         }
 
         private void ShowZeroHeading(double angle)
@@ -1300,16 +1282,7 @@ namespace TalroLix.CameraControl
             rt.CenterX = this.drone_zero_circle.ActualWidth / 2;
             rt.CenterY = this.drone_zero_circle.ActualHeight / 2;
             this.drone_zero_circle.RenderTransform = rt;
-            if (!this.drone_zero_circle.IsLoaded)
-            {
-                RoutedEventHandler onLoaded = null;
-                onLoaded = (s, e) => {
-                    rt.CenterX = this.drone_zero_circle.ActualWidth / 2;
-                    rt.CenterY = this.drone_zero_circle.ActualHeight / 2;
-                    this.drone_zero_circle.Loaded -= onLoaded;
-                };
-                this.drone_zero_circle.Loaded += onLoaded;
-            }
+            Common.CenterWhenLoaded(this.drone_zero_circle, rt);
         }
 
         public void ShowFocusPoint(double x_percentage, double y_percentage)
