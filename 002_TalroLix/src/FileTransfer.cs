@@ -96,20 +96,7 @@ namespace TalroLix
             if (file_size == 0) // file not found
             {
                 timer?.Stop();
-
-                percentage = 0;
-                prev_percentage = 0;
-                last_request_timestamp = 0;
-                bytes_downloaded = 0;
-                filename = "";
-                active = false;
-
-                try
-                { 
-                    onDownloadFailed?.Invoke();
-                } 
-                catch { }
-
+                Fail();
                 return;
             }
 
@@ -188,20 +175,7 @@ namespace TalroLix
                 fileStream?.Dispose();
                 fileContent?.Dispose();
                 fileContent = null;
-
-                percentage = 0;
-                prev_percentage = 0;
-                last_request_timestamp = 0;
-                bytes_downloaded = 0;
-                filename = "";
-                active = false;
-
-                try
-                {
-                    onDownloadFailed?.Invoke();
-                }
-                catch { }
-
+                Fail();
                 return;
             }
             fileStream.Dispose();
@@ -220,6 +194,25 @@ namespace TalroLix
             bytes_downloaded = 0;
             filename = "";
             active = false;
+        }
+
+        /// <summary>
+        /// Resets the transfer and reports it as failed. A throwing handler is ignored.
+        /// </summary>
+        private static void Fail()
+        {
+            percentage = 0;
+            prev_percentage = 0;
+            last_request_timestamp = 0;
+            bytes_downloaded = 0;
+            filename = "";
+            active = false;
+
+            try
+            { 
+                onDownloadFailed?.Invoke();
+            } 
+            catch { }
         }
 
         private static void SendFileRequest(string filename, uint offset)
