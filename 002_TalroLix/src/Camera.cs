@@ -1240,7 +1240,6 @@ namespace TalroLix
                 {
                     active = true;
                     SignalFound();
-                    lost_counter = 0;
                 }
 
                 lost_counter = 0;
