@@ -219,11 +219,11 @@ namespace TalroLix.CameraControl
         /// </summary>
         public void ParseBinary(byte[] data)
         {
-            UI_locked = true;
             Status.cameraTelemetryTimestamp = Network.GetTimestamp();
             // BINARY TELEMETRY 1
             if (data[1] == (byte)TelemetryTypes.BINARY_TELEMETRY1)
             {
+                UI_locked = true;
                 // Bit 1 of data[2] is the upside-down flag and bit 0 is gimbal connected; for
                 // example 0x03 means both are set.
                 upside_down = (byte)((data[2] >> 1) & 0x1);

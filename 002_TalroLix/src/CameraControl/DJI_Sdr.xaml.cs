@@ -616,19 +616,18 @@ namespace TalroLix.CameraControl
 
 		/// <summary>
 		/// Handles a binary telemetry packet. data[1] selects the type, and only type 0 is decoded.
-		/// Note that UI_locked is set here on the calling thread and cleared only inside the
-		/// dispatched block, so for other packet types it stays true.
+		/// For that type UI_locked is set here on the calling thread and cleared inside the
+		/// dispatched block; other packet types leave it as it is.
 		/// </summary>
 		public void ParseBinary(byte[] data)
 		{
-			UI_locked = true;
-
 			Status.cameraTelemetryTimestamp = Network.GetTimestamp();
 
 			byte cmd = data[1];
 
 			if (cmd == 0)
 			{
+				UI_locked = true;
 				// Телеметрия №1
 
 				bool orientation_lock = data[2] == 1 ? true : false;
