@@ -159,6 +159,9 @@ namespace TalroLix.CameraControl
                             case "camera_model":
                                 value_camera_model.Text = v;
                                 break;
+                            case "camera_mode":
+                                camera_mode = v;
+                                break;
                             case "res_in":
                                 value_res_in.Text = v;
                                 // A reported input resolution of "0x0" hides the whole in/out
@@ -722,9 +725,8 @@ namespace TalroLix.CameraControl
                     {
                         if (!args.IsRepeat)
                         {
-                            // camera_mode is not assigned in Parse, so these branches match only
-                            // once it is set to "video" or "photo". While it is "", nothing is
-                            // sent.
+                            // camera_mode comes from the box's "camera_mode" entry. Until one
+                            // arrives it is "", and nothing is sent.
                             switch (camera_mode)
                             {
                                 case "video":
