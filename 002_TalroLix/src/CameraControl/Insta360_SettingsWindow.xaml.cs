@@ -650,6 +650,18 @@ namespace TalroLix.CameraControl
 
                 switch (model)
                 {
+                    case "Insta360 EVO":
+                        {
+                            stream_format_field.ItemsSource = model_evo_resolutions;
+                            break;
+                        }
+
+                    case "Insta360 ONE R":
+                        {
+                            stream_format_field.ItemsSource = model_one_r1_resolutions;
+                            break;
+                        }
+
                     case "Insta360 X2":
                         {
                             stream_format_field.ItemsSource = model_x2_resolutions;
