@@ -127,13 +127,12 @@ namespace TalroLix
 
                 if (focusPrevValue != val) {
                     mf_percentage.Text = val.ToString("F2", Status.nfi) + "%";
-                    
+                    focusPrevValue = val;
 
                     // Only changes made while the pointer is over the slider are sent, so status
                     // updates never echo back as commands.
                     if (Slider_locked == mf_slider)
                     {
-                        focusPrevValue = val;
                         NetworkHelper.SendString("!{\"cmd\":\"focus\",\"param\":\"manual\",\"value\":\"" + val.ToString(Status.nfi) + "\"}");
                     }
                 }
